@@ -1,0 +1,10 @@
+using System.Windows;
+using Nodify;
+using BRAVANIA.Flow.Shared;
+using BRAVANIA.Flow.Shared.Model;
+using Plugin.Flow.Editor.Wpf.ViewModels;
+using Point = System.Windows.Point;
+
+namespace Plugin.Flow.Editor.Wpf.Algorithms;
+
+public enum GuideAxis { Horizontal, Vertical }

@@ -1,0 +1,15 @@
+namespace Plugin.Flow.Editor.Wpf.ViewModels;
+
+public enum TreeNodeType
+{
+    Root,
+    VariableGroup,
+    Variable,
+    StationList,
+    Station,
+    FlowFolder,
+    Flow,
+    LocalVariableRoot,
+    LocalVariableGroup,
+    LocalVariable
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+using Nodify;
+using BRAVANIA.UI.Controls.Nodify;
+using BRAVANIA.UI.Foundation.Controls;
+using Plugin.Flow.Editor.Wpf.Controls;
+using Plugin.Flow.Editor.Wpf.Plugin;
+using Plugin.Flow.Editor.Wpf.ViewModels;
+
+namespace Plugin.Flow.Editor.Wpf.Views;
+
+public enum LodLevel { Full, Compact, Minimal }
