@@ -1,7 +1,6 @@
 using System.Windows;
 using Nodify;
-using BRAVANIA.Flow.Shared;
-using BRAVANIA.Flow.Shared.Model;
+using SDM.Flow.Shared.Model;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 using Point = System.Windows.Point;
 

@@ -1,4 +1,3 @@
-using BRAVANIA.Flow.Shared;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using BRAVANIA.Flow.Shared.Model;
+using SDM.Flow.Shared.Model;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels;
 

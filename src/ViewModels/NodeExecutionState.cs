@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using BRAVANIA.Flow.Shared.Model;
+using SDM.Flow.Shared.Model;
 using Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels;

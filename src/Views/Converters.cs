@@ -5,8 +5,8 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 using Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Variable.Models;
+using SDM.Flow.Abstractions;
+using SDM.Variable.Models;
 
 namespace Plugin.Flow.Editor.Wpf.Views;
 

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using Nodify;
+using Plugin.Flow.Editor.Wpf.Interactions.Gestures;
 using Plugin.Flow.Editor.Wpf.Services;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 using SDM.UI.Foundation;
@@ -49,6 +50,12 @@ public partial class FlowCanvasView : ThemedUserControl
     /// </summary>
     private FlowCanvasCamera? Camera => (DataContext as FlowCanvasViewModel)?.Camera;
 
+    /// <summary>
+    /// The alignment guide layer. It has no x:Name: the generated field's type name "Plugin.Flow..." would be
+    /// resolved against the Plugin.Flow.Editor.Wpf.Plugin namespace.
+    /// </summary>
+    private AlignmentGuideOverlay AlignmentOverlay => ((Grid)Content).Children.OfType<AlignmentGuideOverlay>().First();
+
     public FlowCanvasView()
     {
         InitializeComponent();
@@ -66,6 +73,24 @@ public partial class FlowCanvasView : ThemedUserControl
 
         DataContextChanged += OnDataContextChanged;
         Loaded += OnViewLoaded;
+        PreviewKeyDown += OnCanvasKeyDown;
+        Editor.MouseDoubleClick += OnEditorDoubleClick;
+    }
+
+    /// <summary>按 "Default" 快捷键方案把按键映射为画布动作（搜索框内的输入除外）。</summary>
+    private void OnCanvasKeyDown(object sender, KeyEventArgs e)
+    {
+        if (DataContext is not FlowCanvasViewModel vm || e.OriginalSource is TextBox) return;
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        var binding = ShortcutSchemes.All["Default"].FirstOrDefault(item => item.Key == key && item.Modifiers == Keyboard.Modifiers);
+        if (binding is not null && vm.ExecuteGesture(binding.Id))
+            e.Handled = true;
+    }
+
+    private void OnEditorDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        if (DataContext is FlowCanvasViewModel vm && (e.OriginalSource as FrameworkElement)?.DataContext is FlowNodeViewModel node)
+            vm.OpenNodeSettings(node);
     }
 
     private void OnViewLoaded(object sender, RoutedEventArgs e)

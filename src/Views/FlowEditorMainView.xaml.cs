@@ -7,10 +7,10 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Syncfusion.UI.Xaml.TreeView;
 using Syncfusion.UI.Xaml.TreeView.Engine;
-using BRAVANIA.UI.Controls;
-using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.UI.Controls;
+using SDM.UI.Foundation;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 
 namespace Plugin.Flow.Editor.Wpf.Views;

@@ -1,7 +1,7 @@
 using Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
-using BRAVANIA.UI.Foundation.Settings;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.UI.Controls;
+using SDM.UI.Foundation.Settings;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.UI.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
@@ -66,7 +66,7 @@ public sealed class FlowParamItemEditorResolver : IDynamicPropertyEditorResolver
 			options.Insert(0, selected);
 		}
 
-		var combo = new BRAVANIASearchComboBox
+		var combo = new SDMSearchComboBox
 		{
 			ItemsSource = options,
 			DisplayMemberPath = "DisplayName",
@@ -77,7 +77,7 @@ public sealed class FlowParamItemEditorResolver : IDynamicPropertyEditorResolver
 			VerticalContentAlignment = VerticalAlignment.Center,
 			ToolTip = selected?.Description ?? field.Description,
 		};
-		combo.SetResourceReference(FrameworkElement.StyleProperty, "BRAVANIASearchComboBox.Compact");
+		combo.SetResourceReference(FrameworkElement.StyleProperty, "SDMSearchComboBox.Compact");
 		combo.SelectionChanged += (_, _) =>
 		{
 			if (combo.SelectedItem is DynamicPropertyOption option)

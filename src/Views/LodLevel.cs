@@ -1,8 +1,5 @@
 using System.Windows;
 using Nodify;
-using BRAVANIA.UI.Controls.Nodify;
-using BRAVANIA.UI.Foundation.Controls;
-using Plugin.Flow.Editor.Wpf.Controls;
 using Plugin.Flow.Editor.Wpf.Plugin;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 

@@ -1,3 +1,5 @@
+using System.Windows;
+using Plugin.Flow.Editor.Wpf.ViewModels;
 using SDM.UI.Foundation;
 
 namespace Plugin.Flow.Editor.Wpf.Views;
@@ -14,4 +16,25 @@ public partial class SystemFlowWorkspaceView : ThemedUserControl
     /// </summary>
     public SystemFlowWorkspaceView()
         => InitializeComponent();
+
+    /// <summary>工程树拖来的流程可放到动作状态上。</summary>
+    private void OnStateNodeDragOver(object sender, DragEventArgs e)
+    {
+        e.Effects = e.Data.GetDataPresent("StateFlowBindingFlowId")
+            && sender is FrameworkElement { DataContext: DeviceStateNodeViewModel { IsBindingEditable: true } }
+            ? DragDropEffects.Link
+            : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    /// <summary>把拖放的流程绑定到状态。</summary>
+    private void OnStateNodeDrop(object sender, DragEventArgs e)
+    {
+        if (DataContext is DeviceBehaviorViewModel vm
+            && sender is FrameworkElement { DataContext: DeviceStateNodeViewModel node }
+            && e.Data.GetData("StateFlowBindingFlowId") is Guid flowId)
+        {
+            e.Handled = vm.TrySetBinding(node, flowId);
+        }
+    }
 }

@@ -1,4 +1,4 @@
-using BRAVANIA.Core.Cfg;
+using SDM.Core.Cfg;
 
 namespace Plugin.Flow.Editor.Wpf.Cfg.Options;
 

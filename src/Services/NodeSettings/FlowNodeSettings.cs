@@ -1,6 +1,6 @@
 using Plugin.Flow.Editor.Wpf.ViewModels;
-using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions;
+using SDM.Flow.Abstractions.Metadata;
 
 namespace Plugin.Flow.Editor.Wpf.Services.NodeSettings;
 

@@ -40,7 +40,7 @@ public sealed class FlowEditorOptionalServices
 {
     public IFlowDebugger? Debugger { get; init; }
 
-    public Plugin.Flow.Editor.Wpf.Services.FlowCanvasCamera? Camera { get; init; }
+    public global::Plugin.Flow.Editor.Wpf.Services.FlowCanvasCamera? Camera { get; init; }
 
     public ICommService? CommService { get; init; }
 

@@ -1,11 +1,11 @@
 using System.Collections.ObjectModel;
 using System.Windows.Data;
 using System.Windows.Input;
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
 using System.ComponentModel;
 using System.Collections;
 

@@ -1,6 +1,6 @@
-using BRAVANIA.Flow.Abstractions.Metadata;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
+using SDM.Flow.Abstractions.Metadata;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
 
@@ -30,7 +30,7 @@ public class NodeOutRefParamItem : ParamItemBase
             _port = initial.PortName;
         }
 
-        ClearCommand = new BRAVANIA.UI.Foundation.Mvvm.RelayCommand(_ =>
+        ClearCommand = new SDM.UI.Foundation.Mvvm.RelayCommand(_ =>
         {
             SelectedOption = null;
             NodeId = Guid.Empty;
@@ -86,7 +86,7 @@ public class NodeOutRefParamItem : ParamItemBase
 
     public bool IsEmpty => _nodeId == Guid.Empty;
     public string DisplayText => IsEmpty ? "(未选择)" : SelectedOption?.DisplayText ?? $"{_nodeId:N}.{_port}";
-    public BRAVANIA.UI.Foundation.Mvvm.RelayCommand ClearCommand { get; }
+    public SDM.UI.Foundation.Mvvm.RelayCommand ClearCommand { get; }
 
     public override object? GetCurrentValue()
     {

@@ -8,7 +8,6 @@ using SDM.Plugin.SDK.ResourceContext;
 using SDM.UI.Foundation.Settings;
 using SDM.Variable.Abstractions;
 using SDM.Variable.Models;
-using SDM.UI.Controls.Layout.Cells;
 using System.ComponentModel;
 using System.Reflection;
 
@@ -66,6 +65,8 @@ public class ParamItemFactory
             case ParamKind.Enum:
                 var options = ResolveOptions(descriptor, nodeInstance);
                 return new EnumParamItem(descriptor, initialValue, options, writeBack);
+            case ParamKind.MultiSelect:
+                return new MultiSelectParamItem(descriptor, initialValue, ResolveOptions(descriptor, nodeInstance), writeBack);
             case ParamKind.Resource:
                 if (IsVariableResource(descriptor))
                 {

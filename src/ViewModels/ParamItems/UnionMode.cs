@@ -1,12 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
-using Prism.Ioc;
-using BRAVANIA.Flow.Shared;
-using BRAVANIA.Flow.Shared.Model;
-using BRAVANIA.Variable.Contracts;
-using BRAVANIA.Variable.Contracts.Providers;
-using BRAVANIA.Variable.Shared;
+using SDM.Flow.Shared.Model;
 using Plugin.Flow.Editor.Wpf.Views;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;

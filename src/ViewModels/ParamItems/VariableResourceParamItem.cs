@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
-using BRAVANIA.Core.Resources;
-using BRAVANIA.Flow.Abstractions.Values;
-using BRAVANIA.Flow.Models;
-using BRAVANIA.UI.Foundation.Localization;
-using BRAVANIA.UI.Foundation.Mvvm;
-using BRAVANIA.Variable.Abstractions;
-using BRAVANIA.Variable.Models;
+using SDM.Core.Resources;
+using SDM.Flow.Abstractions.Values;
+using SDM.Flow.Models;
+using SDM.UI.Foundation.Localization;
+using SDM.UI.Foundation.Mvvm;
+using SDM.Variable.Abstractions;
+using SDM.Variable.Models;
 
 namespace Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
 
@@ -20,7 +20,7 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
 {
     private readonly IVariableService? _variableService;
     private readonly IVariableSelectionService? _picker;
-    private readonly BRAVANIA.Flow.Models.FlowStation? _station;  // 当前站点（查本地变量）
+    private readonly SDM.Flow.Models.FlowStation? _station;  // 当前站点（查本地变量）
     private readonly Func<FlowDef?>? _flowAccessor;
     private readonly Func<IReadOnlyDictionary<string, object?>>? _runtimeVariablesAccessor;
     private IDisposable? _variableSubscription;
@@ -37,12 +37,12 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
     ];
 
     public VariableResourceParamItem(
-        BRAVANIA.Flow.Abstractions.Metadata.ParamDescriptor descriptor,
+        SDM.Flow.Abstractions.Metadata.ParamDescriptor descriptor,
         ResourceValue? initial,
         IVariableService? variableService,
         IVariableSelectionService? picker,
         Action<string, object?> writeBack,
-        BRAVANIA.Flow.Models.FlowStation? station = null,
+        SDM.Flow.Models.FlowStation? station = null,
         Func<FlowDef?>? flowAccessor = null,
         Func<IReadOnlyDictionary<string, object?>>? runtimeVariablesAccessor = null)
         : base(descriptor, writeBack)
@@ -298,12 +298,12 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
         return value?.ToString() ?? "--";
     }
 
-    private BRAVANIA.Flow.Models.FlowVariable? FindFlowVariable(string name)
+    private SDM.Flow.Models.FlowVariable? FindFlowVariable(string name)
     {
         var localVars = _station?.LocalVariables.SelectMany(g => g.Variables)
-                        ?? Enumerable.Empty<BRAVANIA.Flow.Models.FlowVariable>();
+                        ?? Enumerable.Empty<SDM.Flow.Models.FlowVariable>();
         var workspaceVars = _flowAccessor?.Invoke()?.LocalVariables.Values
-                        ?? Enumerable.Empty<BRAVANIA.Flow.Models.FlowVariable>();
+                        ?? Enumerable.Empty<SDM.Flow.Models.FlowVariable>();
         return localVars.Concat(workspaceVars)
             .FirstOrDefault(v => string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
     }
@@ -315,7 +315,7 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
         return variable != null;
     }
 
-    private static PickedVariable ToPickedVariable(BRAVANIA.Flow.Models.FlowVariable variable)
+    private static PickedVariable ToPickedVariable(SDM.Flow.Models.FlowVariable variable)
         => new()
         {
             Path = variable.Name,
