@@ -34,6 +34,8 @@ public sealed class FlowCanvasViewModel : ObservableObject
     private string _searchText = string.Empty;
     private List<FlowNodeViewModel> _searchHits = [];
     private int _searchIndex = -1;
+    // Held as Delegate: checking for a subscriber then loads no WPF type (Point), so search also runs without WPF.
+    private Delegate? _navigateToRequested;
 
     public FlowCanvasViewModel(FlowCanvasDependencies dependencies, FlowDef flow, FlowCanvasCamera? camera = null, IFlowDebugger? debugger = null)
     {
@@ -91,7 +93,11 @@ public sealed class FlowCanvasViewModel : ObservableObject
         set => SetProperty(ref _isDragActive, value);
     }
 
-    public event Action<Point>? NavigateToRequested;
+    public event Action<Point>? NavigateToRequested
+    {
+        add => _navigateToRequested = Delegate.Combine(_navigateToRequested, value);
+        remove => _navigateToRequested = Delegate.Remove(_navigateToRequested, value);
+    }
 
     private IEnumerable<FlowNodeViewModel> SelectedNodes => Nodes.Where(node => node.IsSelected);
 
@@ -505,12 +511,12 @@ public sealed class FlowCanvasViewModel : ObservableObject
         var node = _searchHits[_searchIndex];
         SetSelection([node]);
         SelectedNode = node;
-        if (NavigateToRequested is not null) RaiseNavigateTo(node);
+        if (_navigateToRequested is not null) RaiseNavigateTo(node);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RaiseNavigateTo(FlowNodeViewModel node) =>
-        NavigateToRequested?.Invoke(new Point(node.X + FlowNodeViewModel.Width / 2, node.Y + FlowNodeViewModel.Height / 2));
+        ((Action<Point>)_navigateToRequested!)(new Point(node.X + FlowNodeViewModel.Width / 2, node.Y + FlowNodeViewModel.Height / 2));
 
     #endregion
 

@@ -72,13 +72,26 @@ namespace SDM.Plugin.SDK.Registration
         /// <summary>Adds every class of <paramref name="assembly"/> marked [Singleton] or [Singleton&lt;T&gt;].</summary>
         public static IServiceCollection AddSingletonsFrom(this IServiceCollection services, Assembly assembly)
         {
-            foreach (var type in assembly.GetTypes().Where(type => type is { IsClass: true, IsAbstract: false }))
+            foreach (var type in LoadableTypes(assembly).Where(type => type is { IsClass: true, IsAbstract: false }))
             {
                 foreach (var attribute in type.GetCustomAttributes<SingletonAttribute>())
                     services.AddSingleton(attribute.ServiceType ?? type, type);
             }
 
             return services;
+        }
+
+        // A type whose base lives in a UI framework that this process cannot load is skipped, not fatal.
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try
+            {
+                return assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.OfType<Type>();
+            }
         }
     }
 }
