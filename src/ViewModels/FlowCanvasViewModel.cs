@@ -129,7 +129,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
         Items.Clear();
         Connections.Clear();
         foreach (var group in Flow.Groups)
-            Items.Add(new FlowGroupViewModel(group));
+            Items.Add(new FlowGroupViewModel(group, MarkChanged));
         foreach (var def in Flow.Nodes)
             Items.Add(new FlowNodeViewModel(def, Dependencies.NodeRegistry.Find(def.NodeType), this));
         foreach (var def in Flow.Connections)
@@ -414,7 +414,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
             Height = nodes.Max(node => node.Y + FlowNodeViewModel.Height) + GroupPadding - top,
         };
         Flow.Groups.Add(def);
-        Items.Insert(0, new FlowGroupViewModel(def));
+        Items.Insert(0, new FlowGroupViewModel(def, MarkChanged));
         MarkChanged();
     }
 

@@ -9,9 +9,14 @@ namespace Plugin.Flow.Editor.Wpf.ViewModels;
 /// </summary>
 public sealed class FlowGroupViewModel : ObservableObject
 {
+    private readonly Action _changed;
     private bool _isSelected;
 
-    public FlowGroupViewModel(FlowGroupDef def) => Def = def;
+    public FlowGroupViewModel(FlowGroupDef def, Action changed)
+    {
+        Def = def;
+        _changed = changed;
+    }
 
     public FlowGroupDef Def { get; }
     public string Title => Def.Title;
@@ -26,6 +31,7 @@ public sealed class FlowGroupViewModel : ObservableObject
             Def.X = value.X;
             Def.Y = value.Y;
             OnPropertyChanged();
+            _changed();
         }
     }
 

@@ -14,6 +14,7 @@ namespace SDM.UI.Foundation.Settings
     }
 
     /// <summary>One editable property: how to read and write it and how to present it.</summary>
+#pragma warning disable CS9113 // accepted as the platform's callers pass them; this stand-in's editor does not use them
     public sealed class DynamicPropertyField(
         string key,
         string displayName,
@@ -53,6 +54,7 @@ namespace SDM.UI.Foundation.Settings
 
         public void SetValue(object? value) => setter(value);
     }
+#pragma warning restore CS9113
 }
 
 namespace SDM.UI.Controls

@@ -31,9 +31,14 @@ public class SfDataGrid : DataGrid
     protected override void OnCellEditEnding(DataGridCellEditEndingEventArgs e)
     {
         base.OnCellEditEnding(e);
-        // Deferred so the edited value has been written to the row item when handlers run.
+        // Deferred so the edited value has been written to the row item when handlers run; the row edit is
+        // committed too, as SfDataGrid has no row-level edit transaction and handlers may reload the rows.
         if (!e.Cancel && e.EditAction == DataGridEditAction.Commit)
-            Dispatcher.BeginInvoke(new Action(() => CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs())));
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                CommitEdit(DataGridEditingUnit.Row, true);
+                CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
+            }));
     }
 
     private static Style CreateHeaderStyle()
