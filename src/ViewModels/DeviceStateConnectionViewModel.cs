@@ -4,7 +4,7 @@ using SDM.UI.Foundation.Mvvm;
 namespace Plugin.Flow.Editor.Wpf.ViewModels;
 
 /// <summary>
-/// 两个状态之间的转换线（中心到中心）；往返两条线按 <see cref="Offset"/> 向两侧错开。
+/// 两个状态之间的转换线（中心到中心）；往返两条线按 offset 向两侧错开。
 /// </summary>
 public sealed class DeviceStateConnectionViewModel : ObservableObject
 {
@@ -15,7 +15,6 @@ public sealed class DeviceStateConnectionViewModel : ObservableObject
         Source = source;
         Target = target;
         Trigger = trigger;
-        Offset = offset;
         double dx = target.X - source.X, dy = target.Y - source.Y;
         var length = Math.Max(1, Math.Sqrt(dx * dx + dy * dy));
         double normalX = -dy / length * offset, normalY = dx / length * offset;
@@ -30,7 +29,6 @@ public sealed class DeviceStateConnectionViewModel : ObservableObject
     public EquipmentState From => Source.State;
     public EquipmentState To => Target.State;
     public string Trigger { get; }
-    public double Offset { get; }
     public double X1 { get; }
     public double Y1 { get; }
     public double X2 { get; }

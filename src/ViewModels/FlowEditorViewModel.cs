@@ -74,7 +74,7 @@ public sealed class FlowEditorViewModel : ObservableObject
         foreach (var descriptor in Services.NodeRegistry.GetAll().OrderBy(item => item.Category).ThenBy(item => item.DisplayName))
         {
             var name = string.IsNullOrWhiteSpace(descriptor.DisplayName) ? descriptor.NodeType : descriptor.DisplayName;
-            ToolboxItems.Add(new(descriptor.NodeType, name, descriptor.Category));
+            ToolboxItems.Add(new(descriptor.NodeType, name));
         }
 
         if (Project is null)

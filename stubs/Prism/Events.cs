@@ -14,11 +14,6 @@ public class PubSubEvent<TPayload> : EventBase
         lock (_subscribers) _subscribers.Add(action);
     }
 
-    public void Unsubscribe(Action<TPayload> action)
-    {
-        lock (_subscribers) _subscribers.Remove(action);
-    }
-
     public void Publish(TPayload payload)
     {
         Action<TPayload>[] subscribers;

@@ -6,7 +6,6 @@ namespace SDM.Core.Abstractions
     public interface ILogService
     {
         void Info(string message);
-        void Error(string message, Exception? exception = null);
     }
 
     /// <summary>Safety condition groups that a node's ConditionGroupIds refer to.</summary>

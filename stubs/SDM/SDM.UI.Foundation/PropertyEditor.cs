@@ -38,17 +38,12 @@ namespace SDM.UI.Foundation.Settings
     {
         public string Key { get; } = key;
         public string DisplayName { get; } = displayName;
-        public string Category { get; } = category;
         public string? Description { get; } = description;
         public int Order { get; } = order;
         public bool IsReadOnly { get; } = isReadOnly;
         public Type ValueType { get; } = valueType;
         public IReadOnlyList<DynamicPropertyOption> Options { get; } = options;
         public object? Metadata { get; } = metadata;
-        public double? Min { get; } = min;
-        public double? Max { get; } = max;
-        public string? Unit { get; } = unit;
-        public bool HasCustomEditor { get; } = hasCustomEditor;
 
         public object? GetValue() => getter();
 
