@@ -111,9 +111,9 @@ public sealed class FlowCanvasViewModel : ObservableObject
         _redo.Clear();
     }
 
-    public void Undo() => Restore(_undo, _redo);
+    private void Undo() => Restore(_undo, _redo);
 
-    public void Redo() => Restore(_redo, _undo);
+    private void Redo() => Restore(_redo, _undo);
 
     private void Restore(Stack<FlowSnapshot> from, Stack<FlowSnapshot> to)
     {
@@ -524,7 +524,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
     private sealed record FlowSnapshot(List<FlowNodeDef> Nodes, List<FlowConnectionDef> Connections, List<FlowGroupDef> Groups)
     {
         public static FlowSnapshot Capture(FlowDef flow) => new(
-            flow.Nodes.Select(CloneNode).ToList(),
+            flow.Nodes.Select(FlowNodeViewModel.CopyDef).ToList(),
             flow.Connections.Select(c => new FlowConnectionDef
             {
                 SourceNodeId = c.SourceNodeId,
@@ -543,15 +543,5 @@ public sealed class FlowCanvasViewModel : ObservableObject
             flow.Groups.Clear();
             flow.Groups.AddRange(Groups);
         }
-
-        private static FlowNodeDef CloneNode(FlowNodeDef node) => new()
-        {
-            Id = node.Id,
-            NodeType = node.NodeType,
-            Name = node.Name,
-            X = node.X,
-            Y = node.Y,
-            Parameters = new Dictionary<string, object?>(node.Parameters, StringComparer.Ordinal),
-        };
     }
 }

@@ -88,15 +88,18 @@ public sealed class FlowNodeViewModel : ObservableObject
     public IReadOnlyList<DynamicPropertyField> PropertyFields => _propertyFields ??= OwnerCanvas?.CreatePropertyFields(this) ?? [];
 
     /// <summary>设置对话框使用的工作副本：同 Id，参数为浅拷贝，不在画布上。</summary>
-    public FlowNodeViewModel CreateWorkingCopy() => new(new FlowNodeDef
+    public FlowNodeViewModel CreateWorkingCopy() => new(CopyDef(Def), Descriptor, OwnerCanvas);
+
+    /// <summary>同 Id 的节点模型副本（参数字典浅拷贝）。</summary>
+    internal static FlowNodeDef CopyDef(FlowNodeDef def) => new()
     {
-        Id = Def.Id,
-        NodeType = Def.NodeType,
-        Name = Def.Name,
-        X = Def.X,
-        Y = Def.Y,
-        Parameters = new Dictionary<string, object?>(Def.Parameters, StringComparer.Ordinal),
-    }, Descriptor, OwnerCanvas);
+        Id = def.Id,
+        NodeType = def.NodeType,
+        Name = def.Name,
+        X = def.X,
+        Y = def.Y,
+        Parameters = new Dictionary<string, object?>(def.Parameters, StringComparer.Ordinal),
+    };
 
     internal void RefreshParameters()
     {
