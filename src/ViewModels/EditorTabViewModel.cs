@@ -7,16 +7,14 @@ public sealed class EditorTabViewModel : ObservableObject
 {
     private string _title;
 
-    public EditorTabViewModel(string key, EditorTabType tabType, string title, object content)
+    public EditorTabViewModel(string key, string title, object content)
     {
         Key = key;
-        TabType = tabType;
         _title = title;
         Content = content;
     }
 
     public string Key { get; }
-    public EditorTabType TabType { get; }
     public object Content { get; }
 
     public string Title

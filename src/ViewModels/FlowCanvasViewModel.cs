@@ -521,7 +521,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
     #endregion
 
     /// <summary>撤销/重做用的流程内容快照（参数字典浅拷贝）。</summary>
-    private sealed record FlowSnapshot(List<FlowNodeDef> Nodes, List<FlowConnectionDef> Connections, List<FlowGroupDef> Groups)
+    internal sealed record FlowSnapshot(List<FlowNodeDef> Nodes, List<FlowConnectionDef> Connections, List<FlowGroupDef> Groups)
     {
         public static FlowSnapshot Capture(FlowDef flow) => new(
             flow.Nodes.Select(FlowNodeViewModel.CopyDef).ToList(),

@@ -59,7 +59,7 @@ public sealed class FlowEditorViewModel : ObservableObject
         if (Project is null) return;
 
         DeviceBehavior.LoadProject(Project);
-        OpenTab(SystemFlowsTabKey, EditorTabType.SystemFlows, Loc.T("Flow.Tab.SystemFlows", "系统流程"), () => DeviceBehavior);
+        OpenTab(SystemFlowsTabKey, Loc.T("Flow.Tab.SystemFlows", "系统流程"), () => DeviceBehavior);
     }
 
     /// <summary>打开配置中的上次工程（未配置时为工作区当前工程），建立工具箱与工程树。</summary>
@@ -87,12 +87,12 @@ public sealed class FlowEditorViewModel : ObservableObject
     {
         var station = Project?.Stations.FirstOrDefault(item => item.Flows.Any(flow => flow.Id == flowId));
         if (station?.Flows.First(flow => flow.Id == flowId) is not { } flow) return;
-        OpenTab($"flow/{flowId}", EditorTabType.Flow, flow.Name,
+        OpenTab($"flow/{flowId}", flow.Name,
             () => new FlowCanvasViewModel(CreateCanvasDependencies(station), flow, Optional.Camera, Optional.Debugger));
     }
 
     public void OpenGlobalVariableEditor(GlobalVariableScope scope) =>
-        OpenTab($"variables/{scope}", EditorTabType.GlobalVariable, scope switch
+        OpenTab($"variables/{scope}", scope switch
         {
             GlobalVariableScope.Writable => Loc.T("Flow.Tree.EditableVariables", "可编辑变量"),
             GlobalVariableScope.ReadOnly => Loc.T("Flow.Tree.SystemVariables", "系统变量"),
@@ -100,13 +100,12 @@ public sealed class FlowEditorViewModel : ObservableObject
         }, () => CreateGlobalVariableEditor(scope, null));
 
     public void OpenGlobalVariableEditorForGroup(string groupId, string groupName, GlobalVariableScope scope) =>
-        OpenTab($"variables/{scope}/{groupId}", EditorTabType.GlobalVariable, groupName, () => CreateGlobalVariableEditor(scope, groupId));
+        OpenTab($"variables/{scope}/{groupId}", groupName, () => CreateGlobalVariableEditor(scope, groupId));
 
     public void OpenLocalVariableEditor(Guid flowId)
     {
         if (Project?.FindFlow(flowId) is not { } flow) return;
-        OpenTab($"locals/{flowId}", EditorTabType.LocalVariable,
-            string.Format(Loc.T("Flow.Tab.LocalVariables", "{0} 变量"), flow.Name),
+        OpenTab($"locals/{flowId}", LocalVariablesTitle(flow),
             () => new VariableEditorViewModel(flow, Services.VariableTypeRegistry, Optional.MessageDialog, OnProjectChanged));
     }
 
@@ -125,7 +124,7 @@ public sealed class FlowEditorViewModel : ObservableObject
             CloseTab(tab);
     }
 
-    /// <summary>工程被修改：标记未保存，重建工程树，刷新系统流程与画布标签标题。</summary>
+    /// <summary>工程被修改：标记未保存，重建工程树，刷新系统流程与画布、局部变量标签标题。</summary>
     internal void OnProjectChanged()
     {
         Services.EditorService.MarkDirty();
@@ -133,16 +132,21 @@ public sealed class FlowEditorViewModel : ObservableObject
         ProjectTree.Build(Project, Services.VariableService);
         if (Tabs.Any(tab => tab.Key == SystemFlowsTabKey))
             DeviceBehavior.RefreshProject(Project);
-        foreach (var tab in Tabs.Where(tab => tab.Content is FlowCanvasViewModel))
-            tab.Title = ((FlowCanvasViewModel)tab.Content).Flow.Name;
+        foreach (var tab in Tabs)
+        {
+            if (tab.Content is FlowCanvasViewModel canvas) tab.Title = canvas.Flow.Name;
+            else if (tab.Content is VariableEditorViewModel { Flow: { } flow }) tab.Title = LocalVariablesTitle(flow);
+        }
     }
 
-    private void OpenTab(string key, EditorTabType tabType, string title, Func<object> createContent)
+    private static string LocalVariablesTitle(FlowDef flow) => string.Format(Loc.T("Flow.Tab.LocalVariables", "{0} 变量"), flow.Name);
+
+    private void OpenTab(string key, string title, Func<object> createContent)
     {
         var tab = Tabs.FirstOrDefault(item => item.Key == key);
         if (tab is null)
         {
-            tab = new EditorTabViewModel(key, tabType, title, createContent());
+            tab = new EditorTabViewModel(key, title, createContent());
             Tabs.Add(tab);
         }
         ActiveTab = tab;

@@ -144,41 +144,28 @@ public sealed class ProjectTreeViewModel
         _editor.OnProjectChanged();
     }
 
-    /// <summary>复制流程：新流程与节点 Id，连线与流程内节点输出引用随之改指新节点。</summary>
+    /// <summary>复制流程：内容取自画布的撤销快照，再换新流程、节点与分组 Id，连线与流程内节点输出引用随之改指新节点。</summary>
     private static FlowDef CloneFlow(FlowDef source)
     {
-        var ids = source.Nodes.ToDictionary(node => node.Id, _ => Guid.NewGuid());
-        object? Remap(object? value) => value is NodeOutRef reference && ids.TryGetValue(reference.NodeId, out var id)
-            ? new NodeOutRef { NodeId = id, PortName = reference.PortName }
-            : value;
-
         var copy = new FlowDef { Name = source.Name, Description = source.Description };
-        copy.Nodes.AddRange(source.Nodes.Select(node => new FlowNodeDef
+        FlowCanvasViewModel.FlowSnapshot.Capture(source).RestoreInto(copy);
+        var ids = copy.Nodes.ToDictionary(node => node.Id, _ => Guid.NewGuid());
+        foreach (var node in copy.Nodes)
         {
-            Id = ids[node.Id],
-            NodeType = node.NodeType,
-            Name = node.Name,
-            X = node.X,
-            Y = node.Y,
-            Parameters = node.Parameters.ToDictionary(pair => pair.Key, pair => Remap(pair.Value), StringComparer.Ordinal),
-        }));
-        copy.Connections.AddRange(source.Connections
-            .Where(connection => ids.ContainsKey(connection.SourceNodeId) && ids.ContainsKey(connection.TargetNodeId))
-            .Select(connection => new FlowConnectionDef
+            node.Id = ids[node.Id];
+            foreach (var (key, value) in node.Parameters.ToList())
             {
-                SourceNodeId = ids[connection.SourceNodeId],
-                SourcePort = connection.SourcePort,
-                TargetNodeId = ids[connection.TargetNodeId],
-                TargetPort = connection.TargetPort,
-            }));
-        copy.Groups.AddRange(source.Groups.Select(group => new FlowGroupDef
+                if (value is NodeOutRef reference && ids.TryGetValue(reference.NodeId, out var id))
+                    node.Parameters[key] = new NodeOutRef { NodeId = id, PortName = reference.PortName };
+            }
+        }
+        copy.Connections.RemoveAll(connection => !ids.ContainsKey(connection.SourceNodeId) || !ids.ContainsKey(connection.TargetNodeId));
+        foreach (var connection in copy.Connections)
         {
-            Title = group.Title,
-            X = group.X,
-            Y = group.Y,
-            Width = group.Width,
-            Height = group.Height,
-        }));
+            connection.SourceNodeId = ids[connection.SourceNodeId];
+            connection.TargetNodeId = ids[connection.TargetNodeId];
+        }
+        copy.Groups.ForEach(group => group.Id = Guid.NewGuid());
         foreach (var variable in source.LocalVariables.Values)
         {
             copy.LocalVariables[variable.Name] = new FlowVariable

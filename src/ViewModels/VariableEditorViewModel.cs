@@ -56,6 +56,9 @@ public sealed class VariableEditorViewModel : ObservableObject
 
     public IDialogService? DialogService { get; }
 
+    /// <summary>局部变量所属的流程；全局变量编辑器为 null。</summary>
+    internal FlowDef? Flow => _flow;
+
     public bool IsGlobalVariableTarget => _flow is null;
 
     /// <summary>全局变量同时显示当前值列。</summary>

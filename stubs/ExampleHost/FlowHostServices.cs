@@ -66,12 +66,12 @@ public sealed class FlowStoragePathService : IFlowStoragePathService
 {
 }
 
-/// <summary>Engine state and breakpoints kept in memory.</summary>
+/// <summary>Breakpoints kept in memory; the engine of the demo stays stopped.</summary>
 public sealed class InMemoryFlowDebugger : IFlowDebugger
 {
     private readonly HashSet<(Guid FlowId, Guid NodeId)> _breakpoints = [];
 
-    public FlowEngineState EngineState { get; set; } = FlowEngineState.Stopped;
+    public FlowEngineState EngineState => FlowEngineState.Stopped;
 
     public bool ToggleBreakpoint(Guid flowId, Guid nodeId)
     {
@@ -89,16 +89,8 @@ public sealed class InMemoryFlowDebugger : IFlowDebugger
     }
 }
 
-/// <summary>The PLC channels the host knows.</summary>
-public sealed class InMemoryPlcNodeService(IEnumerable<CommChannelInfo> channels) : IPlcNodeService
-{
-    private readonly CommChannelInfo[] _channels = channels.ToArray();
-
-    public IEnumerable<CommChannelInfo> GetChannels() => _channels;
-}
-
-/// <summary>The communication channels the host knows.</summary>
-public sealed class InMemoryCommNodeService(IEnumerable<CommChannelInfo> channels) : ICommNodeService
+/// <summary>The PLC or communication channels the host knows.</summary>
+public sealed class InMemoryChannelService(IEnumerable<CommChannelInfo> channels) : IPlcNodeService, ICommNodeService
 {
     private readonly CommChannelInfo[] _channels = channels.ToArray();
 

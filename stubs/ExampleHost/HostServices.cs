@@ -24,42 +24,39 @@ public static class HostServices
     /// <summary>Path the demo project is registered under (app.json's Flow:LastProjectPath).</summary>
     public const string DemoProjectPath = "Demo.flowproj";
 
-    /// <summary>
-    /// Registers the host services as singletons. The in-memory classes are also registered as themselves, so the host can
-    /// reach their extra members (SetValue, SetCurrent, EngineState ...). The plug-in registers its options providers itself.
-    /// </summary>
+    /// <summary>Registers the host services as singletons. The plug-in registers its options providers itself.</summary>
     public static IServiceCollection AddExampleHost(this IServiceCollection services, string baseDirectory)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(baseDirectory);
 
-        services.AddShared<IFlowWorkspace, InMemoryFlowWorkspace>(_ =>
+        services.AddSingleton<IFlowWorkspace>(_ =>
         {
             var workspace = new InMemoryFlowWorkspace();
             workspace.Add(DemoProjectPath, DemoProject.Create(), makeCurrent: true);
             return workspace;
         });
-        services.AddShared<IFlowNodeRegistry, InMemoryFlowNodeRegistry>(_ => new InMemoryFlowNodeRegistry(DemoProject.NodeDescriptors));
+        services.AddSingleton<IFlowNodeRegistry>(new InMemoryFlowNodeRegistry(DemoProject.NodeDescriptors));
         services.AddSingleton<ILogService, TraceLogService>();
         services.AddSingleton<IFlowStoragePathService, FlowStoragePathService>();
         services.AddKeyedSingleton<ICfgFile>(CfgFileKeys.App, new JsonCfgFile(Path.Combine(baseDirectory, "app.json")));
         services.AddKeyedSingleton<ICfgFile>(CfgFileKeys.Machine, new JsonCfgFile(Path.Combine(baseDirectory, "machine.json")));
         services.AddSingleton<IEventAggregator, EventAggregator>();
 
-        services.AddShared<IVariableService, InMemoryVariableService>(_ => new InMemoryVariableService(GlobalVariables));
+        services.AddSingleton<IVariableService>(new InMemoryVariableService(GlobalVariables));
         services.AddSingleton<IVariableTypeRegistry, VariableTypeRegistry>();
         services.AddSingleton<IVariableSelectionService, VariableSelectionService>();
 
         services.AddSingleton<IDialogService, MessageBoxDialogService>();
         services.AddSingleton<IInputDialogService, InputDialogService>();
 
-        services.AddShared<IFlowDebugger, InMemoryFlowDebugger>(_ => new InMemoryFlowDebugger());
-        services.AddSingleton<IPlcNodeService>(new InMemoryPlcNodeService(
+        services.AddSingleton<IFlowDebugger, InMemoryFlowDebugger>();
+        services.AddSingleton<IPlcNodeService>(new InMemoryChannelService(
         [
             new CommChannelInfo { ChannelKey = "PLC1", Name = "Main PLC" },
             new CommChannelInfo { ChannelKey = "PLC2", Name = "Vacuum PLC" },
         ]));
-        services.AddSingleton<ICommNodeService>(new InMemoryCommNodeService(
+        services.AddSingleton<ICommNodeService>(new InMemoryChannelService(
         [
             new CommChannelInfo { ChannelKey = "COM1", Name = "Barcode reader" },
             new CommChannelInfo { ChannelKey = "PLC1", Name = "PLC1 serial gateway" },
@@ -86,10 +83,10 @@ public static class HostServices
             new SafetyRuleOption { RuleId = "VacuumOk", Name = "Vacuum ok", Message = "Chamber vacuum must be within range." },
             new SafetyRuleOption { RuleId = "LightCurtain", Name = "Light curtain", Message = "Light curtain must be clear.", Enabled = false },
         ]));
-        services.AddShared<IDevicePartTree, InMemoryDevicePartTree>(_ => new InMemoryDevicePartTree());
+        services.AddSingleton<IDevicePartTree, InMemoryDevicePartTree>();
 
-        services.AddShared<IStateFlowBindingService, InMemoryStateFlowBindingService>(_ => new InMemoryStateFlowBindingService());
-        services.AddShared<IStateFlowRuntimeMonitor, InMemoryStateFlowRuntimeMonitor>(_ => new InMemoryStateFlowRuntimeMonitor());
+        services.AddSingleton<IStateFlowBindingService, InMemoryStateFlowBindingService>();
+        services.AddSingleton<IStateFlowRuntimeMonitor, InMemoryStateFlowRuntimeMonitor>();
         services.AddSingleton<IParamOptionsProviderRegistry, ParamOptionsProviderRegistry>();
         return services;
     }
@@ -106,13 +103,4 @@ public static class HostServices
         new VariableDef { Path = "System/CycleCount", DisplayName = "Cycle count", Type = VarType.Int, Category = "System", IsReadOnly = true, DefaultValue = 0 },
         new VariableDef { Path = "System/ChamberPressure", DisplayName = "Chamber pressure", Type = VarType.Double, Category = "System", IsReadOnly = true, DefaultValue = 101.3 },
     ];
-
-    /// <summary>Registers <typeparamref name="TImplementation"/> once and serves it as <typeparamref name="TService"/> too.</summary>
-    private static void AddShared<TService, TImplementation>(this IServiceCollection services, Func<IServiceProvider, TImplementation> create)
-        where TService : class
-        where TImplementation : class, TService
-    {
-        services.AddSingleton(create);
-        services.AddSingleton<TService>(provider => provider.GetRequiredService<TImplementation>());
-    }
 }

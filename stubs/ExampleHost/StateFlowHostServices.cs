@@ -126,19 +126,14 @@ public sealed class InMemoryStateFlowBindingService : IStateFlowBindingService
     }
 }
 
-/// <summary>The state-flow run the host reports as current; null until one is reported.</summary>
+/// <summary>The state-flow runtime monitor of a host that runs no state flow: there is no current run.</summary>
 public sealed class InMemoryStateFlowRuntimeMonitor : IStateFlowRuntimeMonitor
 {
-    private StateFlowRunRecord? _current;
+    public StateFlowRunRecord? Current => null;
 
-    public StateFlowRunRecord? Current => Volatile.Read(ref _current);
-
-    public event EventHandler? Changed;
-
-    /// <summary>Sets <see cref="Current"/> (null: no run) and raises <see cref="Changed"/>.</summary>
-    public void SetCurrent(StateFlowRunRecord? record)
+    public event EventHandler? Changed
     {
-        Volatile.Write(ref _current, record);
-        Changed?.Invoke(this, EventArgs.Empty);
+        add { }
+        remove { }
     }
 }

@@ -7,15 +7,13 @@ using SDM.Variable.Models;
 namespace ExampleHost;
 
 /// <summary>
-/// Global variable definitions and current values kept in memory. Values start at the definition's default;
-/// <see cref="SetValue"/> changes one and notifies its subscribers (each call is its own burst of changes).
+/// Global variable definitions and current values kept in memory. Values are the definitions' defaults; the demo changes
+/// none, so a subscription is never called.
 /// </summary>
 public sealed class InMemoryVariableService : IVariableService
 {
-    private readonly object _gate = new();
     private readonly Dictionary<string, VariableDef> _defs = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, object?> _values = new(StringComparer.OrdinalIgnoreCase);
-    private readonly List<Subscription> _subscriptions = [];
 
     public InMemoryVariableService(IEnumerable<VariableDef> definitions)
     {
@@ -27,67 +25,19 @@ public sealed class InMemoryVariableService : IVariableService
         }
     }
 
-    public IEnumerable<VariableSnapshot> GetAll()
-    {
-        lock (_gate)
-        {
-            return _defs.Keys
-                .Order(StringComparer.OrdinalIgnoreCase)
-                .Select(path => new VariableSnapshot { Path = _defs[path].Path, Value = _values[path] })
-                .ToList();
-        }
-    }
+    public IEnumerable<VariableSnapshot> GetAll() => _defs.Keys
+        .Order(StringComparer.OrdinalIgnoreCase)
+        .Select(path => new VariableSnapshot { Path = _defs[path].Path, Value = _values[path] })
+        .ToList();
 
-    public VariableSnapshot? Get(string path)
-    {
-        lock (_gate)
-        {
-            return path is not null && _defs.TryGetValue(path, out var def)
-                ? new VariableSnapshot { Path = def.Path, Value = _values[def.Path] }
-                : null;
-        }
-    }
+    public VariableSnapshot? Get(string path) =>
+        path is not null && _defs.TryGetValue(path, out var def)
+            ? new VariableSnapshot { Path = def.Path, Value = _values[def.Path] }
+            : null;
 
-    public VariableDef? GetDef(string path)
-    {
-        lock (_gate) return path is not null && _defs.TryGetValue(path, out var def) ? def : null;
-    }
+    public VariableDef? GetDef(string path) => path is not null && _defs.TryGetValue(path, out var def) ? def : null;
 
-    public IDisposable SubscribeConflated(string path, Action<VariableSnapshot> onChanged)
-    {
-        ArgumentNullException.ThrowIfNull(path);
-        ArgumentNullException.ThrowIfNull(onChanged);
-        var subscription = new Subscription(this, path, onChanged);
-        lock (_gate) _subscriptions.Add(subscription);
-        return subscription;
-    }
-
-    /// <summary>
-    /// Sets a variable's value, converted to its type; returns whether it changed. Subscribers of the path are called
-    /// after the change. Throws <see cref="KeyNotFoundException"/> for an unknown path.
-    /// </summary>
-    public bool SetValue(string path, object? value)
-    {
-        VariableSnapshot snapshot;
-        Subscription[] targets;
-        lock (_gate)
-        {
-            if (path is null || !_defs.TryGetValue(path, out var def))
-                throw new KeyNotFoundException($"No global variable '{path}'.");
-
-            var converted = Coerce(def.Type, value);
-            if (Equals(_values[def.Path], converted)) return false;
-
-            _values[def.Path] = converted;
-            snapshot = new VariableSnapshot { Path = def.Path, Value = converted };
-            targets = _subscriptions
-                .Where(subscription => string.Equals(subscription.Path, def.Path, StringComparison.OrdinalIgnoreCase))
-                .ToArray();
-        }
-
-        foreach (var subscription in targets) subscription.Callback(snapshot);
-        return true;
-    }
+    public IDisposable SubscribeConflated(string path, Action<VariableSnapshot> onChanged) => new Subscription();
 
     private static object? Coerce(VarType type, object? value) => value is null ? null : type switch
     {
@@ -98,15 +48,10 @@ public sealed class InMemoryVariableService : IVariableService
         _ => Convert.ToString(value, CultureInfo.InvariantCulture),
     };
 
-    private sealed class Subscription(InMemoryVariableService owner, string path, Action<VariableSnapshot> callback) : IDisposable
+    private sealed class Subscription : IDisposable
     {
-        public string Path { get; } = path;
-
-        public Action<VariableSnapshot> Callback { get; } = callback;
-
         public void Dispose()
         {
-            lock (owner._gate) owner._subscriptions.Remove(this);
         }
     }
 }

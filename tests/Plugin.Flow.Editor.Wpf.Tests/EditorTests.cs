@@ -136,14 +136,12 @@ public class EditorTests
         Assert.Same(canvas, host.OpenCanvas(flow));
         host.Editor.OpenGlobalVariableEditor(GlobalVariableScope.All);
         host.Editor.OpenLocalVariableEditor(flow.Id);
-        Assert.Equal(
-            [EditorTabType.Flow, EditorTabType.GlobalVariable, EditorTabType.LocalVariable],
-            host.Editor.Tabs.Select(tab => tab.TabType));
+        Assert.Equal([$"flow/{flow.Id}", "variables/All", $"locals/{flow.Id}"], host.Editor.Tabs.Select(tab => tab.Key));
         Assert.IsType<VariableEditorViewModel>(host.Editor.ActiveTab!.Content);
 
         host.Editor.CloseTab(host.Editor.Tabs[1]);
-        Assert.Equal(EditorTabType.LocalVariable, host.Editor.ActiveTab!.TabType);
+        Assert.Equal($"locals/{flow.Id}", host.Editor.ActiveTab!.Key);
         host.Editor.CloseTab(host.Editor.ActiveTab);
-        Assert.Equal(EditorTabType.Flow, host.Editor.ActiveTab!.TabType);
+        Assert.Same(canvas, host.Editor.ActiveTab!.Content);
     }
 }

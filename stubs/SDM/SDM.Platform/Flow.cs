@@ -314,7 +314,5 @@ namespace SDM.Flow.Shared.Model
 {
     public sealed class NodeParameterItem
     {
-        public string Name { get; init; } = string.Empty;
-        public object? Value { get; init; }
     }
 }

@@ -49,17 +49,4 @@ public class GridTextColumn : DataGridTextColumn
 
 public class GridTemplateColumn : DataGridTemplateColumn
 {
-    public string? MappingName { get; set; }
-
-    public string? HeaderText
-    {
-        get => Header?.ToString();
-        set => Header = value;
-    }
-
-    public bool IsHidden
-    {
-        get => Visibility != Visibility.Visible;
-        set => Visibility = value ? Visibility.Collapsed : Visibility.Visible;
-    }
 }
