@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
+using System.Windows.Input;
 using Plugin.Flow.Editor.Wpf.Algorithms;
 using Plugin.Flow.Editor.Wpf.Services;
 using Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
@@ -32,7 +33,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
     private bool _isDragActive;
     private bool _isSearchVisible;
     private string _searchText = string.Empty;
-    private List<FlowNodeViewModel> _searchHits = [];
+    private List<Guid> _searchHits = [];
     private int _searchIndex = -1;
     // Held as Delegate: checking for a subscriber then loads no WPF type (Point), so search also runs without WPF.
     private Delegate? _navigateToRequested;
@@ -54,6 +55,11 @@ public sealed class FlowCanvasViewModel : ObservableObject
             dependencies.OptionsProviders,
             dependencies.Station,
             () => Flow);
+        ConnectCommand = new RelayCommand(parameter =>
+        {
+            if (parameter is (FlowNodeViewModel source, FlowNodeViewModel target)) Connect(source, target);
+        });
+        DragStartedCommand = new RelayCommand(RecordUndo);
         Load();
     }
 
@@ -73,6 +79,12 @@ public sealed class FlowCanvasViewModel : ObservableObject
     public IList? SelectedConnections { get; set; }
 
     public FlowPropertyViewModel FlowProperty { get; }
+
+    /// <summary>从输出端口拖到输入端口完成连线（参数为源节点与目标节点）。</summary>
+    public ICommand ConnectCommand { get; }
+
+    /// <summary>开始拖动节点或分组：整个拖动记一步撤销。</summary>
+    public ICommand DragStartedCommand { get; }
 
     public FlowNodeViewModel? SelectedNode
     {
@@ -131,7 +143,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
         foreach (var group in Flow.Groups)
             Items.Add(new FlowGroupViewModel(group, MarkChanged));
         foreach (var def in Flow.Nodes)
-            Items.Add(new FlowNodeViewModel(def, Dependencies.NodeRegistry.Find(def.NodeType), this));
+            Items.Add(CreateNode(def));
         foreach (var def in Flow.Connections)
         {
             if (FindNode(def.SourceNodeId) is { } source && FindNode(def.TargetNodeId) is { } target)
@@ -142,10 +154,16 @@ public sealed class FlowCanvasViewModel : ObservableObject
 
     private FlowNodeViewModel? FindNode(Guid id) => Nodes.FirstOrDefault(node => node.Id == id);
 
+    /// <summary>节点视图模型；断点标记取自调试器。</summary>
+    private FlowNodeViewModel CreateNode(FlowNodeDef def) => new(def, Dependencies.NodeRegistry.Find(def.NodeType), this)
+    {
+        HasBreakpoint = _debugger?.HasBreakpoint(Flow.Id, def.Id) == true,
+    };
+
     private FlowNodeViewModel AddNodeDef(FlowNodeDef def)
     {
         Flow.Nodes.Add(def);
-        var node = new FlowNodeViewModel(def, Dependencies.NodeRegistry.Find(def.NodeType), this);
+        var node = CreateNode(def);
         Items.Add(node);
         return node;
     }
@@ -229,14 +247,22 @@ public sealed class FlowCanvasViewModel : ObservableObject
         .Select(item => item.Connection)
         .FirstOrDefault();
 
-    /// <summary>把节点插入连线：源 → 节点 → 目标。</summary>
+    /// <summary>把刚放下的节点插入连线：源 → 节点 → 目标（与 <see cref="AddNode"/> 同一步撤销）。</summary>
     public void InsertNodeOnConnection(FlowNodeViewModel node, FlowConnectionViewModel connection)
     {
         if (connection.Source == node || connection.Target == node) return;
-        RecordUndo();
         RemoveConnection(connection);
         AddConnection(connection.Source, connection.Def.SourcePort, node, "In");
         AddConnection(node, "Out", connection.Target, connection.Def.TargetPort);
+        MarkChanged();
+    }
+
+    /// <summary>连接源节点的输出端口与目标节点的输入端口（一步撤销）；自连与重复连线忽略。</summary>
+    public void Connect(FlowNodeViewModel source, FlowNodeViewModel target)
+    {
+        if (source == target || Connections.Any(c => c.Source == source && c.Target == target)) return;
+        RecordUndo();
+        AddConnection(source, "Out", target, "In");
         MarkChanged();
     }
 
@@ -487,6 +513,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
                 || node.NodeType.Contains(text, StringComparison.OrdinalIgnoreCase)
                 || node.DisplayName.Contains(text, StringComparison.OrdinalIgnoreCase))
             .OrderBy(node => node.Y).ThenBy(node => node.X)
+            .Select(node => node.Id)
             .ToList();
         _searchIndex = 0;
         NavigateToHit();
@@ -507,8 +534,8 @@ public sealed class FlowCanvasViewModel : ObservableObject
 
     private void NavigateToHit()
     {
-        if (_searchHits.Count == 0) return;
-        var node = _searchHits[_searchIndex];
+        // 按 Id 查找：撤销/重做会重建节点视图模型，已删除的节点跳过。
+        if (_searchHits.Count == 0 || FindNode(_searchHits[_searchIndex]) is not { } node) return;
         SetSelection([node]);
         SelectedNode = node;
         if (_navigateToRequested is not null) RaiseNavigateTo(node);

@@ -15,6 +15,9 @@ public class Connection : Shape
         nameof(Target), typeof(Point), typeof(Connection),
         new FrameworkPropertyMetadata(default(Point), FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.AffectsMeasure));
 
+    public static readonly DependencyProperty IsSelectedProperty = DependencyProperty.Register(
+        nameof(IsSelected), typeof(bool), typeof(Connection));
+
     static Connection()
     {
         StrokeProperty.OverrideMetadata(typeof(Connection), new FrameworkPropertyMetadata(Brushes.SteelBlue));
@@ -31,6 +34,13 @@ public class Connection : Shape
     {
         get => (Point)GetValue(TargetProperty);
         set => SetValue(TargetProperty, value);
+    }
+
+    /// <summary>Set by the editor while the connection's item is in its SelectedConnections.</summary>
+    public bool IsSelected
+    {
+        get => (bool)GetValue(IsSelectedProperty);
+        set => SetValue(IsSelectedProperty, value);
     }
 
     protected override Geometry DefiningGeometry

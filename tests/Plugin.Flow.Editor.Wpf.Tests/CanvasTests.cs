@@ -20,7 +20,7 @@ public class CanvasTests
     }
 
     [Fact]
-    public async Task Dropped_node_is_added_to_the_flow_and_inserted_into_a_connection()
+    public async Task Dropped_node_is_added_to_the_flow_and_inserted_into_a_connection_in_one_undo_step()
     {
         var host = await TestHost.OpenAsync();
         var canvas = host.OpenCanvas(host.Flow("LoadPort"));
@@ -39,6 +39,50 @@ public class CanvasTests
         Assert.Contains((connection.Source.Id, node.Id), links);
         Assert.Contains((node.Id, connection.Target.Id), links);
         Assert.True(host.Workspace.IsDirty);
+
+        canvas.ExecuteGesture("flow.undo");
+        Assert.DoesNotContain(canvas.Flow.Nodes, def => def.Id == node.Id);
+        Assert.Contains(canvas.Flow.Connections, c => c.SourceNodeId == connection.Source.Id && c.TargetNodeId == connection.Target.Id);
+    }
+
+    [Fact]
+    public async Task Connecting_an_output_to_an_input_is_written_to_the_flow_as_one_undo_step()
+    {
+        var host = await TestHost.OpenAsync();
+        var canvas = host.OpenCanvas(host.Flow("LoadPort"));
+        var (start, end) = (canvas.Nodes.First(), canvas.Nodes.Last());
+        var count = canvas.Flow.Connections.Count;
+
+        canvas.ConnectCommand.Execute((start, end));
+        canvas.ConnectCommand.Execute((start, end));
+        canvas.ConnectCommand.Execute((end, end));
+
+        Assert.Equal(count + 1, canvas.Flow.Connections.Count);
+        var added = canvas.Flow.Connections[^1];
+        Assert.Equal((start.Id, "Out", end.Id, "In"), (added.SourceNodeId, added.SourcePort, added.TargetNodeId, added.TargetPort));
+        Assert.True(host.Workspace.IsDirty);
+        canvas.ExecuteGesture("flow.undo");
+        Assert.Equal(count, canvas.Flow.Connections.Count);
+        Assert.Equal(count, canvas.Connections.Count);
+    }
+
+    [Fact]
+    public async Task A_drag_of_nodes_is_one_undo_step()
+    {
+        var host = await TestHost.OpenAsync();
+        var canvas = host.OpenCanvas(host.Flow("LoadPort"));
+        var node = canvas.Nodes.First();
+        var (x, y) = (node.X, node.Y);
+        node.Name = "Renamed";
+
+        canvas.DragStartedCommand.Execute(null);
+        node.X += 10;
+        node.Y += 20;
+        node.X += 10;
+        canvas.ExecuteGesture("flow.undo");
+
+        var def = canvas.Flow.Nodes.Single(item => item.Id == node.Id);
+        Assert.Equal((x, y, "Renamed"), (def.X, def.Y, def.Name));
     }
 
     [Fact]
@@ -146,15 +190,22 @@ public class CanvasTests
     }
 
     [Fact]
-    public async Task Toggle_breakpoint_goes_through_the_debugger()
+    public async Task Toggle_breakpoint_goes_through_the_debugger_and_marks_the_node_when_the_tab_reopens()
     {
         var host = await TestHost.OpenAsync();
-        var canvas = host.OpenCanvas(host.Flow("LoadPort"));
+        var flow = host.Flow("LoadPort");
+        var canvas = host.OpenCanvas(flow);
         var node = canvas.Nodes.First();
         Select(canvas, node);
 
         canvas.ExecuteGesture("flow.toggleBreakpoint");
         Assert.True(node.HasBreakpoint);
+        host.Editor.CloseTab(host.Editor.ActiveTab!);
+        canvas = host.OpenCanvas(flow);
+        node = canvas.Nodes.First();
+        Assert.True(node.HasBreakpoint);
+
+        Select(canvas, node);
         canvas.ExecuteGesture("flow.toggleBreakpoint");
         Assert.False(node.HasBreakpoint);
     }
@@ -179,6 +230,11 @@ public class CanvasTests
         canvas.SearchPrev();
         canvas.SearchPrev();
         Assert.Same(hits[^1], canvas.SelectedNode);
+
+        canvas.ExecuteGesture("flow.undo");
+        canvas.SearchNext();
+        Assert.Contains(canvas.SelectedNode, canvas.Nodes);
+        Assert.Equal(hits[0].Id, canvas.SelectedNode!.Id);
 
         canvas.ExecuteGesture("flow.cancel");
         Assert.False(canvas.IsSearchVisible);

@@ -61,6 +61,26 @@ public class NodeSettingsTests
         Assert.False(canvas.Flow.Nodes.Single(def => def.Id == node.Id).Parameters.ContainsKey(Key));
     }
 
+    [Fact]
+    public async Task Ok_without_a_change_leaves_the_node_and_the_project_unchanged()
+    {
+        var host = await TestHost.OpenAsync();
+        var canvas = host.OpenCanvas(host.Flow("LoadPort"));
+        var node = canvas.Nodes.Single(item => item.SafetyPolicy == FlowNodeSafetyPolicy.ApplyOnlyIfLast);
+        var groups = new List<string> { "DoorsClosed" };
+        node.Parameters[Key] = groups;
+        var ui = new FlowNodeSettingsUi(host.Provider.GetRequiredService<IFlowNodeRegistry>());
+        var context = ui.CreateContext(canvas, node);
+
+        var dialog = Dialog(host, context);
+        dialog.OkCommand.Execute(null);
+        ui.Commit(context);
+
+        Assert.False(context.Session.HasChanges);
+        Assert.Same(groups, node.Parameters[Key]);
+        Assert.False(host.Workspace.IsDirty);
+    }
+
     [Theory]
     [InlineData("text")]
     [InlineData("strings")]
@@ -101,6 +121,7 @@ public class NodeSettingsTests
     {
         public FlowEngineState EngineState => FlowEngineState.Running;
         public bool ToggleBreakpoint(Guid flowId, Guid nodeId) => false;
+        public bool HasBreakpoint(Guid flowId, Guid nodeId) => false;
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.Windows;
 using Plugin.Flow.Editor.Wpf.ViewModels;
 using Plugin.Flow.Editor.Wpf.ViewModels.NodeSettings;
@@ -76,8 +77,13 @@ public sealed class FlowNodeSettingsUi
         var working = context.Session.WorkingCopy.Parameters;
         var original = context.OriginalNode.Parameters;
         context.Session.HasChanges = working.Count != original.Count
-            || working.Any(pair => !original.TryGetValue(pair.Key, out var value) || !Equals(value, pair.Value));
+            || working.Any(pair => !original.TryGetValue(pair.Key, out var value) || !SameValue(value, pair.Value));
         if (context.Session.HasChanges)
             context.Canvas.ReplaceParameters(context.OriginalNode, working);
     }
+
+    /// <summary>相等，或同为集合（非字符串）且各项依次相等。</summary>
+    private static bool SameValue(object? original, object? working) => Equals(original, working)
+        || original is IEnumerable first and not string && working is IEnumerable second and not string
+            && first.Cast<object?>().SequenceEqual(second.Cast<object?>());
 }

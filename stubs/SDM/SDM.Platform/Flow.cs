@@ -300,6 +300,8 @@ namespace SDM.Flow.Debugging
 
         /// <summary>Sets or clears a breakpoint on a node; returns whether it is set afterwards.</summary>
         bool ToggleBreakpoint(Guid flowId, Guid nodeId);
+
+        bool HasBreakpoint(Guid flowId, Guid nodeId);
     }
 }
 
