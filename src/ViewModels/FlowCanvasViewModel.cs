@@ -38,13 +38,15 @@ public sealed class FlowCanvasViewModel : ObservableObject
     // Held as Delegate: checking for a subscriber then loads no WPF type (Point), so search also runs without WPF.
     private Delegate? _navigateToRequested;
 
-    public FlowCanvasViewModel(FlowCanvasDependencies dependencies, FlowDef flow, FlowCanvasCamera? camera = null, IFlowDebugger? debugger = null)
+    /// <param name="flowRenamed">流程在属性面板中改名后调用。</param>
+    public FlowCanvasViewModel(
+        FlowCanvasDependencies dependencies, FlowDef flow, Action flowRenamed, FlowCanvasCamera? camera = null, IFlowDebugger? debugger = null)
     {
         Dependencies = dependencies;
         Flow = flow;
         Camera = camera;
         _debugger = debugger;
-        FlowProperty = new FlowPropertyViewModel(flow, MarkChanged);
+        FlowProperty = new FlowPropertyViewModel(flow, MarkChanged, flowRenamed);
         _paramFactory = new ParamItemFactory(
             dependencies.VariableService,
             dependencies.VariablePicker,

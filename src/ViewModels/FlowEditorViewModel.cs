@@ -88,7 +88,7 @@ public sealed class FlowEditorViewModel : ObservableObject
         var station = Project?.Stations.FirstOrDefault(item => item.Flows.Any(flow => flow.Id == flowId));
         if (station?.Flows.First(flow => flow.Id == flowId) is not { } flow) return;
         OpenTab($"flow/{flowId}", flow.Name,
-            () => new FlowCanvasViewModel(CreateCanvasDependencies(station), flow, Optional.Camera, Optional.Debugger));
+            () => new FlowCanvasViewModel(CreateCanvasDependencies(station), flow, OnProjectChanged, Optional.Camera, Optional.Debugger));
     }
 
     public void OpenGlobalVariableEditor(GlobalVariableScope scope) =>

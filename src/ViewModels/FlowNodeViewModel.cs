@@ -17,7 +17,6 @@ public sealed class FlowNodeViewModel : ObservableObject
 
     private bool _isSelected;
     private bool _hasBreakpoint;
-    private IReadOnlyList<DynamicPropertyField>? _propertyFields;
 
     public FlowNodeViewModel(FlowNodeDef def, NodeDescriptor? descriptor, FlowCanvasViewModel? ownerCanvas)
     {
@@ -84,8 +83,8 @@ public sealed class FlowNodeViewModel : ObservableObject
         set => SetProperty(ref _hasBreakpoint, value);
     }
 
-    /// <summary>属性面板的参数字段（每个参数描述一项）。</summary>
-    public IReadOnlyList<DynamicPropertyField> PropertyFields => _propertyFields ??= OwnerCanvas?.CreatePropertyFields(this) ?? [];
+    /// <summary>属性面板的参数字段（每个参数描述一项），每次显示时新建，选项取当时的画布。</summary>
+    public IReadOnlyList<DynamicPropertyField> PropertyFields => OwnerCanvas?.CreatePropertyFields(this) ?? [];
 
     /// <summary>设置对话框使用的工作副本：同 Id，参数为浅拷贝，不在画布上。</summary>
     public FlowNodeViewModel CreateWorkingCopy() => new(CopyDef(Def), Descriptor, OwnerCanvas);
@@ -101,11 +100,7 @@ public sealed class FlowNodeViewModel : ObservableObject
         Parameters = new Dictionary<string, object?>(def.Parameters, StringComparer.Ordinal),
     };
 
-    internal void RefreshParameters()
-    {
-        _propertyFields = null;
-        OnPropertyChanged(nameof(PropertyFields));
-    }
+    internal void RefreshParameters() => OnPropertyChanged(nameof(PropertyFields));
 
     private void SetPosition(double x, double y)
     {

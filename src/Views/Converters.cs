@@ -78,7 +78,7 @@ public class NodePropertyTemplateSelector : DataTemplateSelector
     public override DataTemplate? SelectTemplate(object item, DependencyObject container)
     {
         if (item is FlowPropertyViewModel) return FlowTemplate ?? DefaultTemplate;
-        return DefaultTemplate;
+        return item is null ? null : DefaultTemplate;
     }
 }
 

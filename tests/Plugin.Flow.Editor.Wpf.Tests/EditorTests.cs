@@ -79,6 +79,21 @@ public class EditorTests
     }
 
     [Fact]
+    public async Task Renaming_the_flow_in_the_property_panel_updates_the_tree_and_the_tabs()
+    {
+        var host = await TestHost.OpenAsync();
+        var flow = host.Flow("LoadPort");
+        host.Editor.OpenLocalVariableEditor(flow.Id);
+        var canvas = host.OpenCanvas(flow);
+
+        canvas.FlowProperty.Name = "Renamed";
+
+        Assert.Contains(TestHost.Nodes(host.Editor.ProjectTree.Roots), node => node.NodeType == TreeNodeType.Flow && node.Name == "Renamed");
+        Assert.Equal(["Renamed 变量", "Renamed"], host.Editor.Tabs.Select(tab => tab.Title));
+        Assert.True(host.Workspace.IsDirty);
+    }
+
+    [Fact]
     public async Task Delete_removes_the_flow_and_its_tab_only_when_confirmed()
     {
         var host = await TestHost.OpenAsync();

@@ -1,3 +1,4 @@
+using ExampleHost;
 using Microsoft.Extensions.DependencyInjection;
 using Plugin.Flow.Editor.Wpf.Services;
 using Plugin.Flow.Editor.Wpf.ViewModels;
@@ -124,7 +125,7 @@ public class ParamItemTests
     }
 
     [Fact]
-    public async Task Variable_picker_offers_flow_variables_and_writes_the_picked_reference()
+    public async Task Variable_picker_offers_flow_variables_and_writes_the_picked_reference_until_the_source_changes()
     {
         var host = await TestHost.OpenAsync();
         var canvas = host.OpenCanvas(host.Flow("LoadPort"));
@@ -143,6 +144,10 @@ public class ParamItemTests
         var written = Assert.IsType<ResourceValue>(_written[^1].Value);
         Assert.Equal(("FlowVariable", "Count"), (written.ResourceId, written.Path));
         Assert.Equal(VarType.Int, item.VarType);
+
+        item.Source = VariablePickerSource.Global;
+        Assert.True(Assert.IsType<ResourceValue>(_written[^1].Value).IsEmpty);
+        Assert.True(item.IsEmpty);
     }
 
     public sealed class Step
@@ -164,10 +169,47 @@ public class ParamItemTests
         var step = (Step)structured.Items![0]!;
         structured.CreateFields(step).Single(nested => nested.Key == nameof(Step.DurationMs)).SetValue("30");
         Assert.Equal(30, step.DurationMs);
-        Assert.Same(structured.Value, _written[^1].Value);
+        Assert.NotSame(structured.Value, _written[^1].Value);
+        Assert.Equal(30, ((List<Step>)_written[^1].Value!)[0].DurationMs);
 
         structured.RemoveItem(step);
         Assert.Empty((List<Step>)_written[^1].Value!);
+    }
+
+    [Fact]
+    public async Task Structured_edits_on_a_duplicate_leave_the_original_and_the_undo_snapshot_alone()
+    {
+        var host = await TestHost.OpenAsync();
+        var canvas = host.OpenCanvas(host.Flow("Chamber"));
+        var original = canvas.Nodes.Single(node => node.Name == "Run recipe");
+        original.IsSelected = true;
+        canvas.ExecuteGesture("flow.duplicate");
+        var copy = canvas.Nodes.Single(node => node.IsSelected);
+
+        var structured = Assert.IsType<StructuredParamItem>(copy.PropertyFields.Single().Metadata);
+        structured.CreateFields(structured.Items![0]!).Single(field => field.Key == nameof(RecipeStep.DurationMs)).SetValue("999");
+
+        static int FirstDuration(FlowNodeDef node) => ((List<RecipeStep>)node.Parameters["Steps"]!)[0].DurationMs;
+        Assert.Equal(999, FirstDuration(copy.Def));
+        Assert.Equal(3000, FirstDuration(original.Def));
+        canvas.ExecuteGesture("flow.undo");
+        Assert.Equal(3000, FirstDuration(canvas.Flow.Nodes.Single(node => node.Id == copy.Id)));
+    }
+
+    [Fact]
+    public async Task Property_fields_are_built_when_shown_so_options_include_nodes_added_later()
+    {
+        var host = await TestHost.OpenAsync();
+        var canvas = host.OpenCanvas(host.Flow("LoadPort"));
+        var wait = canvas.Nodes.Single(node => node.NodeType == "WaitEvent");
+        IEnumerable<object?> Events() => wait.PropertyFields.Single(field => field.Key == "EventName").Options.Select(option => option.Value);
+        Assert.DoesNotContain("Late", Events());
+
+        var send = canvas.AddNode("SendEvent", 0, 900)!;
+        send.Parameters["EventName"] = "Custom";
+        send.Parameters["CustomEventName"] = "Late";
+
+        Assert.Contains("Late", Events());
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
+using System.Text.Json;
 using SDM.Flow.Abstractions.Metadata;
 using SDM.UI.Foundation.Settings;
 
@@ -8,7 +9,7 @@ namespace Plugin.Flow.Editor.Wpf.ViewModels.ParamItems;
 
 /// <summary>
 /// 结构化参数项：对象或对象集合，按公开可写属性生成嵌套字段；集合可增删项。
-/// 任一嵌套字段或增删都把整个值写回参数。
+/// 编辑的是参数值的副本：任一嵌套字段或增删都把整个值的新副本写回参数，已存的值（粘贴、创建副本与撤销快照共用）不被改动。
 /// </summary>
 public sealed class StructuredParamItem
 {
@@ -34,11 +35,11 @@ public sealed class StructuredParamItem
 
     private Type? ItemType => Value.GetType().IsGenericType ? Value.GetType().GetGenericArguments()[0] : null;
 
-    /// <summary>参数值已是目标类型时沿用，否则新建一个空值。</summary>
+    /// <summary>参数值已是目标类型时取其副本，否则新建一个空值。</summary>
     public static object CreateValue(Type clrType, object? initial)
     {
         var target = Nullable.GetUnderlyingType(clrType) ?? clrType;
-        return initial is not null && target.IsInstanceOfType(initial) ? initial : Activator.CreateInstance(target)!;
+        return initial is not null && target.IsInstanceOfType(initial) ? Copy(initial) : Activator.CreateInstance(target)!;
     }
 
     public void AddItem()
@@ -78,7 +79,10 @@ public sealed class StructuredParamItem
             out _))
         .ToList();
 
-    private void Changed() => _writeBack(Descriptor.Name, Value);
+    private void Changed() => _writeBack(Descriptor.Name, Copy(Value));
+
+    private static object Copy(object value) =>
+        JsonSerializer.Deserialize(JsonSerializer.Serialize(value, value.GetType()), value.GetType())!;
 
     private static object? ToPropertyValue(object? value, Type propertyType)
     {

@@ -136,8 +136,9 @@ namespace SDM.UI.Controls
                 }
                 catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
                 {
-                    box.Text = Convert.ToString(field.GetValue(), CultureInfo.InvariantCulture);
+                    // The field keeps its value.
                 }
+                box.Text = Convert.ToString(field.GetValue(), CultureInfo.InvariantCulture);
             };
             return box;
         }
