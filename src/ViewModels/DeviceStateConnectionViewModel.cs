@@ -17,7 +17,9 @@ public sealed class DeviceStateConnectionViewModel : ObservableObject
         Trigger = trigger;
         double dx = target.X - source.X, dy = target.Y - source.Y;
         var length = Math.Max(1, Math.Sqrt(dx * dx + dy * dy));
-        double normalX = -dy / length * offset, normalY = dx / length * offset;
+        // 法线取不随方向翻转的一侧（按 dx > 0，竖线按 dy > 0 的方向计算），往返两条线才按 offset 的正负分开。
+        var side = dx < 0 || dx == 0 && dy < 0 ? -offset : offset;
+        double normalX = -dy / length * side, normalY = dx / length * side;
         X1 = source.X + DeviceStateNodeViewModel.Width / 2 + normalX;
         Y1 = source.Y + DeviceStateNodeViewModel.Height / 2 + normalY;
         X2 = target.X + DeviceStateNodeViewModel.Width / 2 + normalX;

@@ -109,10 +109,11 @@ public sealed class FlowEditorViewModel : ObservableObject
             () => new VariableEditorViewModel(flow, Services.VariableTypeRegistry, Optional.MessageDialog, OnProjectChanged));
     }
 
+    /// <summary>关闭标签页；系统流程标签页不关闭（只有初始化时打开它）。</summary>
     public void CloseTab(EditorTabViewModel tab)
     {
         var index = Tabs.IndexOf(tab);
-        if (index < 0) return;
+        if (index < 0 || tab.Key == SystemFlowsTabKey) return;
         Tabs.RemoveAt(index);
         if (ActiveTab == tab)
             ActiveTab = Tabs.Count == 0 ? null : Tabs[Math.Min(index, Tabs.Count - 1)];

@@ -18,6 +18,7 @@ public sealed class ProjectTreeViewModel
 {
     private readonly FlowEditorViewModel _editor;
     private FlowDef? _copiedFlow;
+    private string? _selectKey;
 
     public ProjectTreeViewModel(FlowEditorViewModel editor)
     {
@@ -63,8 +64,11 @@ public sealed class ProjectTreeViewModel
             _editor.OpenFlow(flowId);
     }
 
+    /// <summary>重建树；之后再选中原来的节点（按 <see cref="TreeNodeViewModel.StableKey"/>，粘贴与创建副本后为新流程）。</summary>
     public void Build(FlowProject project, IVariableService variableService)
     {
+        var selectKey = _selectKey ?? SelectedNode?.StableKey;
+        _selectKey = null;
         var root = new TreeNodeViewModel(TreeNodeType.Root, project.Name, "project");
         var globals = root.Add(new(TreeNodeType.VariableGroup, Loc.T("Flow.Tree.GlobalVariables", "全局变量"), "variables/root"));
         var defs = variableService.GetAll().Select(snapshot => variableService.GetDef(snapshot.Path)).OfType<VariableDef>().ToList();
@@ -89,9 +93,12 @@ public sealed class ProjectTreeViewModel
 
         Roots.Clear();
         Roots.Add(root);
-        SelectedNode = null;
+        SelectedNode = Descendants(root).FirstOrDefault(node => node.StableKey == selectKey);
+        if (SelectedNode is not null) SelectedNode.IsSelected = true;
         TreeUpdated?.Invoke();
     }
+
+    private static IEnumerable<TreeNodeViewModel> Descendants(TreeNodeViewModel node) => node.Children.SelectMany(Descendants).Prepend(node);
 
     private static void AddVariableScope(TreeNodeViewModel parent, string scope, string name, IEnumerable<VariableDef> defs)
     {
@@ -133,6 +140,7 @@ public sealed class ProjectTreeViewModel
 
         station.Flows.Remove(flow);
         _editor.CloseFlowTabs(flow.Id);
+        _selectKey = $"station/{station.Id}/flows";
         _editor.OnProjectChanged();
     }
 
@@ -141,6 +149,7 @@ public sealed class ProjectTreeViewModel
         var copy = CloneFlow(source);
         copy.Name = string.Format(Loc.T("Flow.Tree.CopyName", "{0} - 副本"), source.Name);
         station.Flows.Add(copy);
+        _selectKey = $"flow/{copy.Id}";
         _editor.OnProjectChanged();
     }
 

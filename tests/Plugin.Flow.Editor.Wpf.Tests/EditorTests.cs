@@ -58,7 +58,7 @@ public class EditorTests
     }
 
     [Fact]
-    public async Task Rename_writes_the_new_name_to_the_project_and_rebuilds_the_tree()
+    public async Task Rename_writes_the_new_name_to_the_project_and_rebuilds_the_tree_keeping_the_selection()
     {
         var host = await TestHost.OpenAsync();
         var flow = host.Flow("LoadPort");
@@ -74,6 +74,9 @@ public class EditorTests
         Assert.Equal("Renamed", flow.Name);
         Assert.Equal("Renamed", host.Editor.ActiveTab!.Title);
         Assert.Contains(TestHost.Nodes(host.Editor.ProjectTree.Roots), node => node.Name == "Renamed" && node.ModelId == flow.Id);
+        var selected = host.Editor.ProjectTree.SelectedNode;
+        Assert.True(selected is { NodeType: TreeNodeType.Flow, IsSelected: true } && selected.ModelId == flow.Id);
+        Assert.Contains(selected, TestHost.Nodes(host.Editor.ProjectTree.Roots));
         Assert.Equal(1, updates);
         Assert.True(host.Workspace.IsDirty);
     }
@@ -110,6 +113,7 @@ public class EditorTests
         Assert.DoesNotContain(flow, station.Flows);
         Assert.DoesNotContain(host.Editor.Tabs, tab => tab.Key == $"flow/{flow.Id}");
         Assert.DoesNotContain(TestHost.Nodes(host.Editor.ProjectTree.Roots), node => node.ModelId == flow.Id);
+        Assert.Equal($"station/{station.Id}/flows", host.Editor.ProjectTree.SelectedNode?.StableKey);
     }
 
     [Fact]
@@ -123,7 +127,11 @@ public class EditorTests
         host.OpenCanvas(source);
         tree.CopyCommand.Execute(null);
         tree.OnNodeSelected(host.Node(node => node.NodeType == TreeNodeType.Station && node.ModelId == target.Id));
+        var flowCount = target.Flows.Count;
         tree.PasteCommand.Execute(null);
+        Assert.Equal(target.Flows[^1].Id, tree.SelectedNode?.ModelId);
+        tree.PasteCommand.Execute(null);
+        Assert.Equal(flowCount + 2, target.Flows.Count);
 
         var copy = target.Flows[^1];
         Assert.NotEqual(source.Id, copy.Id);
@@ -158,5 +166,11 @@ public class EditorTests
         Assert.Equal($"locals/{flow.Id}", host.Editor.ActiveTab!.Key);
         host.Editor.CloseTab(host.Editor.ActiveTab);
         Assert.Same(canvas, host.Editor.ActiveTab!.Content);
+
+        // InitializeAsync opens the System flows tab after laying out the state graph (WPF); it is added here as it does.
+        var systemFlows = new EditorTabViewModel("system-flows", "系统流程", host.Editor.DeviceBehavior);
+        host.Editor.Tabs.Add(systemFlows);
+        host.Editor.CloseTab(systemFlows);
+        Assert.Contains(systemFlows, host.Editor.Tabs);
     }
 }

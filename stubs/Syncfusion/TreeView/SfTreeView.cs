@@ -8,6 +8,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
+using System.Windows.Threading;
 using Syncfusion.UI.Xaml.TreeView.Engine;
 using WpfTreeView = System.Windows.Controls.TreeView;
 
@@ -25,6 +26,7 @@ public class SfTreeView : Control
         nameof(ItemTemplate), typeof(DataTemplate), typeof(SfTreeView));
 
     private readonly List<INotifyCollectionChanged> _watched = new();
+    private bool _restoreFocus;
 
     static SfTreeView()
     {
@@ -37,6 +39,7 @@ public class SfTreeView : Control
         AddHandler(WpfTreeView.SelectedItemChangedEvent, new RoutedPropertyChangedEventHandler<object>(OnInnerSelectedItemChanged));
         AddHandler(TreeViewItem.ExpandedEvent, new RoutedEventHandler(OnItemExpanded));
         AddHandler(TreeViewItem.CollapsedEvent, new RoutedEventHandler(OnItemCollapsed));
+        AddHandler(TreeViewItem.SelectedEvent, new RoutedEventHandler(OnItemSelected));
     }
 
     public event EventHandler<ItemSelectionChangedEventArgs>? SelectionChanged;
@@ -75,14 +78,25 @@ public class SfTreeView : Control
         }
     }
 
+    // Reports selection by the user only, as SfTreeView does: a click or a key focuses the item it selects, while a
+    // selection set through the items' IsSelected is not reported.
     private void OnInnerSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
     {
-        if (!Owns(e.OriginalSource))
+        if (!Owns(e.OriginalSource) || Keyboard.FocusedElement is not TreeViewItem { Header: var focused } || focused != e.NewValue)
             return;
         var args = new ItemSelectionChangedEventArgs();
         if (e.NewValue is TreeViewNode { Content: { } content })
             args.AddedItems.Add(content);
         SelectionChanged?.Invoke(this, args);
+    }
+
+    // After a rebuild that took the focused item away, the item selected again takes the focus.
+    private void OnItemSelected(object sender, RoutedEventArgs e)
+    {
+        if (!_restoreFocus || e.OriginalSource is not TreeViewItem item || !Owns(item))
+            return;
+        _restoreFocus = false;
+        Dispatcher.BeginInvoke(new Action(() => item.Focus()), DispatcherPriority.Loaded);
     }
 
     private void OnItemExpanded(object sender, RoutedEventArgs e)
@@ -110,6 +124,7 @@ public class SfTreeView : Control
     // Rebuilds every node; nodes whose Content is the same object keep their IsExpanded.
     private void Rebuild()
     {
+        _restoreFocus |= FocusManager.GetFocusedElement(FocusManager.GetFocusScope(this)) is Visual focused && IsAncestorOf(focused);
         var expanded = new HashSet<object>(ReferenceEqualityComparer.Instance);
         CollectExpanded(Nodes, expanded);
 
@@ -189,6 +204,8 @@ public class SfTreeView : Control
         var containerStyle = new Style(typeof(TreeViewItem));
         containerStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty,
             new Binding(nameof(TreeViewNode.IsExpanded)) { Mode = BindingMode.TwoWay }));
+        containerStyle.Setters.Add(new Setter(TreeViewItem.IsSelectedProperty,
+            new Binding($"{nameof(TreeViewNode.Content)}.IsSelected") { Mode = BindingMode.TwoWay }));
 
         var tree = new FrameworkElementFactory(typeof(WpfTreeView));
         tree.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(Nodes)) { RelativeSource = RelativeSource.TemplatedParent });
