@@ -46,6 +46,7 @@ public static class HostServices
         services.AddSingleton<IVariableService>(new InMemoryVariableService(GlobalVariables));
         services.AddSingleton<IVariableTypeRegistry, VariableTypeRegistry>();
         services.AddSingleton<IVariableSelectionService, VariableSelectionService>();
+        services.AddSingleton<IVariableDetailEditorService, VariableDetailEditorService>();
 
         services.AddSingleton<IDialogService, MessageBoxDialogService>();
         services.AddSingleton<IInputDialogService, InputDialogService>();

@@ -1,4 +1,5 @@
-// Part of the example host stand-in: Prism's dialog service as message boxes ("Confirm" asks OK/Cancel, any other name warns).
+// Part of the example host stand-in: Prism's dialog service as message boxes ("Confirm" asks OK/Cancel, "Warning" warns,
+// any other name informs).
 using System.Windows;
 using Prism.Dialogs;
 
@@ -25,8 +26,9 @@ public sealed class MessageBoxDialogService : IDialogService
         }
         else
         {
-            if (owner is null) MessageBox.Show(message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
-            else MessageBox.Show(owner, message, title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            var image = string.Equals(name, "Warning", StringComparison.OrdinalIgnoreCase) ? MessageBoxImage.Warning : MessageBoxImage.Information;
+            if (owner is null) MessageBox.Show(message, title, MessageBoxButton.OK, image);
+            else MessageBox.Show(owner, message, title, MessageBoxButton.OK, image);
             result = ButtonResult.OK;
         }
 

@@ -8,7 +8,7 @@ namespace Plugin.Flow.Editor.Wpf.Tests;
 public class VariableEditorTests
 {
     [Fact]
-    public async Task Global_editors_list_the_variables_of_their_scope_or_group_read_only()
+    public async Task Global_editors_list_the_variables_of_their_scope_or_group_read_only_and_edit_through_the_host()
     {
         var host = await TestHost.OpenAsync();
         var variables = host.Provider.GetRequiredService<IVariableService>();
@@ -31,7 +31,29 @@ public class VariableEditorTests
         Assert.Equal(defs.Where(def => !def.IsReadOnly && string.IsNullOrEmpty(def.Category)).Select(def => def.Path).Order(), ungrouped.Variables.Select(row => row.Path).Order());
         Assert.True(all.IsGlobalVariableTarget && all.ShowCurrentValueColumn);
         Assert.False(all.CanApplyRowEdits(all.Variables[0], all.CreateEditableCopy(all.Variables[0]), out _));
-        Assert.False(all.OpenGlobalVariableDetailEditor(all.Variables[0]));
+        Assert.True(all.OpenGlobalVariableDetailEditor(all.Variables[0]));
+    }
+
+    [Fact]
+    public async Task A_cell_edit_with_an_empty_or_duplicate_name_leaves_the_flow_unchanged()
+    {
+        var host = await TestHost.OpenAsync();
+        var flow = host.Flow("LoadPort");
+        host.Editor.OpenLocalVariableEditor(flow.Id);
+        var editor = (VariableEditorViewModel)host.Editor.ActiveTab!.Content;
+        var names = flow.LocalVariables.Keys.ToList();
+
+        foreach (var name in new[] { " ", names[1] })
+        {
+            // The grid writes the cell into the current row, which the view then checks and, on failure, reloads.
+            var row = editor.Variables.Single(item => item.Name == names[0]);
+            row.Name = name;
+            Assert.False(editor.CanApplyRowEdits(row, row, out _));
+            editor.RefreshVariables();
+
+            Assert.Equal(names, flow.LocalVariables.Keys);
+            Assert.Contains(editor.Variables, item => item.Name == names[0]);
+        }
     }
 
     [Fact]

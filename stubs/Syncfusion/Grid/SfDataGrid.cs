@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
+using System.Windows.Input;
 
 namespace Syncfusion.UI.Xaml.Grid;
 
@@ -10,6 +11,13 @@ public class SfDataGrid : DataGrid
 {
     // Wraps every column header's content in a GridHeaderCellControl.
     private static readonly Style HeaderStyle = CreateHeaderStyle();
+
+    private bool _cellEditCommitted;
+
+    static SfDataGrid()
+    {
+        CurrentCellProperty.OverrideMetadata(typeof(SfDataGrid), new FrameworkPropertyMetadata(null, CoerceCurrentCell));
+    }
 
     public SfDataGrid()
     {
@@ -31,14 +39,28 @@ public class SfDataGrid : DataGrid
     protected override void OnCellEditEnding(DataGridCellEditEndingEventArgs e)
     {
         base.OnCellEditEnding(e);
-        // Deferred so the edited value has been written to the row item when handlers run; the row edit is
-        // committed too, as SfDataGrid has no row-level edit transaction and handlers may reload the rows.
-        if (!e.Cancel && e.EditAction == DataGridEditAction.Commit)
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                CommitEdit(DataGridEditingUnit.Row, true);
-                CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
-            }));
+        _cellEditCommitted = !e.Cancel && e.EditAction == DataGridEditAction.Commit;
+    }
+
+    // Raised once the commit has written the edited value to the row item, while the edited row is still current. The row
+    // edit is committed afterwards too, as SfDataGrid has no row-level edit transaction and handlers may reload the rows.
+    protected override void OnExecutedCommitEdit(ExecutedRoutedEventArgs e)
+    {
+        base.OnExecutedCommitEdit(e);
+        if (!_cellEditCommitted)
+            return;
+        _cellEditCommitted = false;
+        CurrentCellEndEdit?.Invoke(this, new CurrentCellEndEditEventArgs());
+        Dispatcher.BeginInvoke(new Action(() => CommitEdit(DataGridEditingUnit.Row, true)));
+    }
+
+    // SfDataGrid ends the cell edit before the current row moves; the WPF grid moves the current row first, then commits.
+    private static object CoerceCurrentCell(DependencyObject d, object value)
+    {
+        var grid = (SfDataGrid)d;
+        if (((DataGridCellInfo)value).Item != grid.CurrentItem)
+            grid.CommitEdit(DataGridEditingUnit.Row, true);
+        return value;
     }
 
     private static Style CreateHeaderStyle()
