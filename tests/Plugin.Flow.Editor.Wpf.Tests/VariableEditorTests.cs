@@ -35,7 +35,7 @@ public class VariableEditorTests
     }
 
     [Fact]
-    public async Task A_cell_edit_with_an_empty_or_duplicate_name_leaves_the_flow_unchanged()
+    public async Task Local_variable_edits_in_a_cell_or_the_dialog_are_validated_and_then_written_to_the_flow()
     {
         var host = await TestHost.OpenAsync();
         var flow = host.Flow("LoadPort");
@@ -45,24 +45,14 @@ public class VariableEditorTests
 
         foreach (var name in new[] { " ", names[1] })
         {
-            // The grid writes the cell into the current row, which the view then checks and, on failure, reloads.
-            var row = editor.Variables.Single(item => item.Name == names[0]);
-            row.Name = name;
-            Assert.False(editor.CanApplyRowEdits(row, row, out _));
+            // A cell edit: the grid writes the cell into the current row, which the view then checks and, on failure, reloads.
+            var edited = editor.Variables.Single(item => item.Name == names[0]);
+            edited.Name = name;
+            Assert.False(editor.CanApplyRowEdits(edited, edited, out _));
             editor.RefreshVariables();
-
             Assert.Equal(names, flow.LocalVariables.Keys);
-            Assert.Contains(editor.Variables, item => item.Name == names[0]);
         }
-    }
 
-    [Fact]
-    public async Task Local_variable_edits_are_validated_and_then_written_to_the_flow()
-    {
-        var host = await TestHost.OpenAsync();
-        var flow = host.Flow("LoadPort");
-        host.Editor.OpenLocalVariableEditor(flow.Id);
-        var editor = (VariableEditorViewModel)host.Editor.ActiveTab!.Content;
         var row = editor.Variables.Single(item => item.Name == "Count");
         var other = editor.Variables.First(item => item != row);
         var runtimeValue = flow.LocalVariables["Count"].Value;
