@@ -187,6 +187,7 @@ public sealed class FlowCanvasViewModel : ObservableObject
     {
         Flow.Connections.Remove(connection.Def);
         Connections.Remove(connection);
+        connection.Detach();
     }
 
     internal IReadOnlyList<DynamicPropertyField> CreatePropertyFields(FlowNodeViewModel node) =>

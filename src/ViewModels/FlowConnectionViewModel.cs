@@ -38,6 +38,13 @@ public sealed class FlowConnectionViewModel : ObservableObject
         return Math.Sqrt(Math.Pow(x - (SourceX + t * dx), 2) + Math.Pow(y - (SourceY + t * dy), 2));
     }
 
+    /// <summary>连线删除后解除对两端节点的订阅。</summary>
+    public void Detach()
+    {
+        Source.PropertyChanged -= OnNodeMoved;
+        Target.PropertyChanged -= OnNodeMoved;
+    }
+
     private void OnNodeMoved(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName != nameof(FlowNodeViewModel.Location)) return;

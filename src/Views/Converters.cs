@@ -152,7 +152,7 @@ public sealed class PortEdgeMarginConverter : IMultiValueConverter
 
         var innerTarget = Math.Max(strokeW, innerWidth - halfInset * 2.0);
         var horizontalBorder = (outerWidth - outerHeight) / 2.0;
-        var ringLength = horizontalBorder - (innerWidth + innerTarget) / 2.0;
+        var ringLength = horizontalBorder + (outerHeight - (innerWidth + innerTarget) / 2.0) / 2.0;
 
         return ParseEdge(parameter) switch
         {

@@ -75,11 +75,11 @@ public partial class FlowEditorMainView : ThemedUserControl
         try
         {
             await vm.InitializeAsync().ConfigureAwait(true);
-            _isInitialized = true;
+            if (vm == _boundVm) _isInitialized = true;
         }
         finally
         {
-            _initializationStarted = false;
+            if (vm == _boundVm) _initializationStarted = false;
         }
     }
 

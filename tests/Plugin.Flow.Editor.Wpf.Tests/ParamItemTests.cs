@@ -145,6 +145,10 @@ public class ParamItemTests
         Assert.Equal(("FlowVariable", "Count"), (written.ResourceId, written.Path));
         Assert.Equal(VarType.Int, item.VarType);
 
+        item.Path = "Done";
+        Assert.Equal("Done", Assert.IsType<ResourceValue>(_written[^1].Value).Path);
+        Assert.Equal(VarType.Bool, item.VarType);
+
         item.Source = VariablePickerSource.Global;
         Assert.True(Assert.IsType<ResourceValue>(_written[^1].Value).IsEmpty);
         Assert.True(item.IsEmpty);

@@ -75,6 +75,7 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
 
             if (SetProperty(ref _path, v))
             {
+                _ref = _path;
                 if (Source == VariablePickerSource.Global)
                 {
                     var def = _variableService?.GetDef(_path);
