@@ -141,8 +141,7 @@ public sealed class DeviceBehaviorViewModel : ObservableObject, IDisposable
             {
                 errors = _validation.Errors.Where(error => error.Contains("Project", StringComparison.OrdinalIgnoreCase) || error.Contains("流程项目", StringComparison.Ordinal)).ToArray();
             }
-            var nodeErrors = errors;
-            node.Update(flowOptions, binding, nodeErrors, currentState == node.State, run?.State == node.State && run.Status is StateFlowRunStatus.Preparing or StateFlowRunStatus.Running or StateFlowRunStatus.Paused, IsEditingAllowed);
+            node.Update(flowOptions, binding, errors, currentState == node.State, run?.State == node.State && run.Status is StateFlowRunStatus.Preparing or StateFlowRunStatus.Running or StateFlowRunStatus.Paused, IsEditingAllowed);
         }
         foreach (var connection in Connections)
         {

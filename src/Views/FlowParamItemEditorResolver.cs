@@ -35,7 +35,7 @@ public sealed class FlowParamItemEditorResolver : IDynamicPropertyEditorResolver
 	/// <inheritdoc />
 	public FrameworkElement CreateEditor(DynamicPropertyField field, DynamicPropertyEditor host)
 	{
-		_templateSelector ??= ((FrameworkElement)host).TryFindResource("Flow.ParamItemTemplateSelector")
+		_templateSelector ??= host.TryFindResource("Flow.ParamItemTemplateSelector")
 			as System.Windows.Controls.DataTemplateSelector;
 
 		if (field.Metadata is StructuredParamItem structured)

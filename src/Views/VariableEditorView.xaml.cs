@@ -146,8 +146,7 @@ public partial class VariableEditorView : ThemedUserControl
     /// </summary>
     private void OnCurrentCellEndEdit(object sender, CurrentCellEndEditEventArgs e)
     {
-        object dataContext = DataContext;
-        if (dataContext is not VariableEditorViewModel vm
+        if (DataContext is not VariableEditorViewModel vm
             || VariableGrid.CurrentItem is not VariableRowViewModel row)
         {
             return;
@@ -186,8 +185,7 @@ public partial class VariableEditorView : ThemedUserControl
     /// </summary>
     private void OnEditSelectedVariableClick(object sender, RoutedEventArgs e)
     {
-        object dataContext = DataContext;
-        if (dataContext is not VariableEditorViewModel vm || vm.SelectedVariable is null)
+        if (DataContext is not VariableEditorViewModel vm || vm.SelectedVariable is null)
         {
             return;
         }
@@ -203,8 +201,7 @@ public partial class VariableEditorView : ThemedUserControl
     /// </summary>
     private void OnEditRowClick(object sender, RoutedEventArgs e)
     {
-        object dataContext = DataContext;
-        if (dataContext is not VariableEditorViewModel vm ||
+        if (DataContext is not VariableEditorViewModel vm ||
             sender is not FrameworkElement { Tag: VariableRowViewModel row })
         {
             return;

@@ -190,8 +190,7 @@ public partial class VariableRowEditDialog : ThemedWindow
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeCategoryId)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(AvailableTypeItems)));
 
-                string normalizedType = _registry.NormalizeSelection(value, DataType).DataType;
-                DataType = normalizedType;
+                DataType = _registry.NormalizeSelection(value, DataType).DataType;
             }
         }
 

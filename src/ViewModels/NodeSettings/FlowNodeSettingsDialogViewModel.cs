@@ -180,7 +180,7 @@ public sealed class FlowNodeSettingsDialogViewModel : ObservableObject
 
         var selectedIds = ReadSelectedIdsFromParameters();
         var catalogGroups = _conditionGroupCatalog?.ListGroups()
-            ?? (IReadOnlyList<SDM.Core.Models.SafetyRuleOption>)Array.Empty<SDM.Core.Models.SafetyRuleOption>();
+            ?? Array.Empty<SDM.Core.Models.SafetyRuleOption>();
 
         var knownIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var group in catalogGroups)
