@@ -90,7 +90,7 @@ public sealed class FlowCanvasCamera
     public void FocusOnNode(FlowNodeViewModel? node, TimeSpan duration)
     {
         if (node is null) return;
-        var nodeCenter = new Point(node.X + 132, node.Y + 80);
+        var nodeCenter = new Point(node.X + FlowNodeViewModel.Width / 2, node.Y + FlowNodeViewModel.Height / 2);
         FocusOnPoint(nodeCenter, duration);
     }
 }

@@ -400,13 +400,13 @@ public partial class FlowEditorMainView : ThemedUserControl
 
         if (node.StableKey == "variables/group/editable/ungrouped")
         {
-            vm.OpenGlobalVariableEditorForGroup("__ungrouped__", Loc.T("Flow.Ungrouped", "未分组"), GlobalVariableScope.Writable);
+            vm.OpenGlobalVariableEditorForGroup(GlobalVariableGroupKeys.Ungrouped, Loc.T("Flow.Ungrouped", "未分组"), GlobalVariableScope.Writable);
             return true;
         }
 
         if (node.StableKey == "variables/group/system/ungrouped")
         {
-            vm.OpenGlobalVariableEditorForGroup("__ungrouped__", Loc.T("Flow.Ungrouped", "未分组"), GlobalVariableScope.ReadOnly);
+            vm.OpenGlobalVariableEditorForGroup(GlobalVariableGroupKeys.Ungrouped, Loc.T("Flow.Ungrouped", "未分组"), GlobalVariableScope.ReadOnly);
             return true;
         }
 
