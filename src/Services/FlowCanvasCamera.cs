@@ -7,7 +7,7 @@ using SDM.Plugin.SDK.Registration;
 namespace Plugin.Flow.Editor.Wpf.Services;
 
 /// <summary>
-/// 画布相机服务。由 FlowView 绑定 NodifyEditor 实例，
+/// 画布相机服务。由 FlowCanvasView 绑定 NodifyEditor 实例，
 /// 供外部模块通过 Singleton 请求执行镜头跟随或定位。
 /// </summary>
 [Singleton]

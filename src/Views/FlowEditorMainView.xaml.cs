@@ -363,14 +363,14 @@ public partial class FlowEditorMainView : ThemedUserControl
 
             case TreeNodeType.LocalVariableGroup:
             case TreeNodeType.LocalVariable:
-                if (node.ModelId is { } stateFlowId)
-                    vm.OpenLocalVariableEditor(stateFlowId);
+                if (node.ModelId is { } flowId)
+                    vm.OpenLocalVariableEditor(flowId);
                 break;
 
             case TreeNodeType.LocalVariableRoot:
                 var firstFlow = node.Children.FirstOrDefault();
-                if (firstFlow?.ModelId is { } firstStateFlowId)
-                    vm.OpenLocalVariableEditor(firstStateFlowId);
+                if (firstFlow?.ModelId is { } firstFlowId)
+                    vm.OpenLocalVariableEditor(firstFlowId);
                 break;
         }
     }

@@ -18,7 +18,7 @@ using Prism.Events;
 namespace Plugin.Flow.Editor.Wpf.ViewModels.Context;
 
 /// <summary>
-/// 画布编辑器的核心（必选）依赖，把 FlowViewModel 构造参数的「必选」段收口。
+/// 画布编辑器的核心（必选）依赖，把 FlowEditorViewModel 构造参数的「必选」段收口。
 /// </summary>
 public sealed class FlowEditorServices
 {
