@@ -117,9 +117,9 @@ public class ParamItemTemplateSelector : DataTemplateSelector
     /// <summary>Literal 의 TargetVarType 으로 분기.</summary>
     private DataTemplate? SelectLiteral(LiteralParamItem lit) => lit.TargetVarType switch
     {
-        VarType.BOOL => LiteralBoolTemplate ?? DefaultTemplate,
-        VarType.WORD or VarType.DWORD or VarType.REAL => LiteralNumericTemplate ?? DefaultTemplate,
-        VarType.STRING => LiteralStringTemplate ?? DefaultTemplate,
+        VarType.Bool => LiteralBoolTemplate ?? DefaultTemplate,
+        VarType.Int or VarType.Long or VarType.Double => LiteralNumericTemplate ?? DefaultTemplate,
+        VarType.String => LiteralStringTemplate ?? DefaultTemplate,
         _ => LiteralStringTemplate ?? DefaultTemplate,
     };
 }

@@ -4,7 +4,7 @@ using SDM.Variable.Models;
 
 namespace SDM.Variable.Models
 {
-    /// <summary>Variable data type; the PLC spellings are aliases of the plain ones.</summary>
+    /// <summary>Variable data type.</summary>
     public enum VarType
     {
         Bool,
@@ -12,11 +12,6 @@ namespace SDM.Variable.Models
         Long,
         Double,
         String,
-        BOOL = Bool,
-        WORD = Int,
-        DWORD = Long,
-        REAL = Double,
-        STRING = String,
     }
 
     public sealed class VariableDef
