@@ -106,7 +106,6 @@ public sealed class VariableResourceParamItem : ParamItemBase, IDisposable
                 _displayPath = string.Empty;
                 if (!string.IsNullOrWhiteSpace(_path))
                 {
-                    _ref = string.Empty;
                     Path = string.Empty;
                 }
 
